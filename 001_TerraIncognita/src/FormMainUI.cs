@@ -6,7 +6,6 @@ using System.IO;
 using System.Reflection;
 using System.Collections.Generic;
 using System.Xml;
-using TerraIncognita.Devices;
 
 namespace TerraIncognita
 {
@@ -176,6 +175,14 @@ namespace TerraIncognita
             }
 
             m_instance.RefreshStatusText();
+        }
+
+        /// <summary>
+        /// Removes the status item of this id.
+        /// </summary>
+        public static void StatusText(int id)
+        {
+            StatusText(id, null);
         }
 
         private void RefreshStatusText()
@@ -1006,6 +1013,14 @@ namespace TerraIncognita
                 pos.longitude = dlg.Longitude;
                 MainClass.Instance.PositionCenter = pos;
             }
+        }
+
+        private void MnuGotoPasteLatLon_Click(object sender, EventArgs e)
+        {
+            // Text that is no position changes nothing.
+            EarthPosition pos = EarthPosition.Parse(Clipboard.GetText(TextDataFormat.Text));
+            if (pos != null)
+                MainClass.Instance.PositionCenter = pos;
         }
 
         private void mnuGotoGurl_Click(object sender, EventArgs e)

@@ -4,6 +4,8 @@ using System.Windows.Forms;
 using System.ComponentModel;
 using System.Collections.Generic;
 using TerraIncognita.Geometrics;
+using Math = System.Math;
+using Rectangle = System.Drawing.Rectangle;
 
 namespace TerraIncognita
 {

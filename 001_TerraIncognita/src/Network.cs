@@ -274,6 +274,11 @@ namespace TerraIncognita
 
         private static string m_lastMessageBox = null;
 
+        static public byte[] Download(string url)
+        {
+            return Download(url, null, null, null);
+        }
+
         /// <summary>
         /// Tries up to three times; only the last try shows connection error boxes, the earlier
         /// ones stay silent.

@@ -111,7 +111,7 @@ namespace TerraIncognita
             foreach (Waypoint wpt in waypoints)
             {
                 wpt.XY = m_mapping.Earth2Pixel(wpt);
-                wpt.pixResolution = m_mapping.GetPixelResolution(wpt);
+                wpt.pixResolution = (float)m_mapping.GetPixelResolution(wpt);
                 if (wpt.icon == null && !string.IsNullOrEmpty(wpt.symbol))
                 {
                     wpt.icon = GetSymbolIcon(wpt.symbol);
@@ -130,7 +130,7 @@ namespace TerraIncognita
                 }
                 // The resolution is sampled at the middle point of the segment. An empty segment
                 // would fail here, but AppendTrack removes empty segments before this runs.
-                trkseg.pixResolution = m_mapping.GetPixelResolution(trkseg.points[trkseg.points.Length / 2]);
+                trkseg.pixResolution = (float)m_mapping.GetPixelResolution(trkseg.points[trkseg.points.Length / 2]);
             }
             // Clearing the flag stops OnPaint from re-projecting the track on every paint.
             track.invalidateXY = false;

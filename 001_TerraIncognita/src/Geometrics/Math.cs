@@ -131,6 +131,13 @@ namespace TerraIncognita.Geometrics
 			}
 			return angle;
 		}
+		/// <summary>
+		/// Only a crossing counts: segments that meet at an end point do not intersect.
+		/// </summary>
+		public static PointF Intersect2Abscissa(PointF p0, PointF p1, PointF pA, PointF pB)
+		{
+			return Intersect2Abscissa(p0, p1, pA, pB, false, 0);
+		}
 		public static PointF Intersect2Abscissa(PointF p0, PointF p1,
 										PointF pA, PointF pB,
 										bool touching, float epsilon)

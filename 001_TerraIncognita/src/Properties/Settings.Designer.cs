@@ -76,6 +76,7 @@ namespace TerraIncognita.Properties {
 
 		[global::System.Configuration.UserScopedSettingAttribute()]
 		[global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+		[global::System.Configuration.DefaultSettingValueAttribute("640, 340")]
 		public global::System.Drawing.Size windowsize {
 			get {
 				return ((global::System.Drawing.Size)(this["windowsize"]));
