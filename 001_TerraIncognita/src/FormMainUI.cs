@@ -428,7 +428,7 @@ namespace TerraIncognita
             catch (Exception) { }
 
             // Core and waypoint/track settings are registered here. Plugin settings are added in
-            // OnActivated.
+            // OnShown.
             m_settingsPlugins.Add(MainClass.Instance);
             m_settingsPlugins.Add(MainClass.WptTrack);
 
@@ -455,10 +455,11 @@ namespace TerraIncognita
         /// <summary>
         /// Loads plugins and restores the last selected map and zoom level.
         /// </summary>
-        protected override void OnActivated(EventArgs e)
+        protected override void OnShown(EventArgs e)
         {
-            base.OnActivated(e);
-            // Runs once, on the first activation, so plugin scanning and restoring the view happen
+            base.OnShown(e);
+            // Runs once, when the window is first shown (with no window manager, as under Xvfb,
+            // the window is never activated), so plugin scanning and restoring the view happen
             // after the window is shown.
             if (!m_firstActivate)
                 return;
@@ -1281,7 +1282,7 @@ namespace TerraIncognita
         /// <summary>
         /// Add one history menu item.
         /// 
-        /// Called from LoadHistoryFile() => OnActivated()
+        /// Called from LoadHistoryFile() => OnShown()
         /// </summary>
         /// <param name="polygon"></param>
         internal static void AddSelectionHistoryMenuItem(string polygon, string name)

@@ -14,7 +14,7 @@ namespace GMapsApiMaps
       /// The names here must match the parent Name exactly, character for character, for the layer
       /// to be placed on it.
       /// </summary>
-      public override string[] IsLayerOnMaps { get { return new string[] { "Turista�t-t�rk�p" }; } }
+      public override string[] IsLayerOnMaps { get { return new string[] { "Turistaút-térkép" }; } }
       protected override string GetTileUrl(string code)
       {
          string server = "http://www.turistautak.hu";
@@ -42,7 +42,7 @@ namespace GMapsApiMaps
             return;
          }
          byte[] image = null;
-         Bitmap bmp = DownloadImage(tileItem.downloadUrl, ref image);
+         Bitmap bmp = DownloadImage(tileItem.downloadUrl, out image);
          if (bmp == null) { return; }
          var scaled = new Bitmap(bmp, TileSize.Width + 1, TileSize.Height + 1);
          bmp.Dispose();

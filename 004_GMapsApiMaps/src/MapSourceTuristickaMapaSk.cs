@@ -28,7 +28,7 @@ namespace GMapsApiMaps
          if (Network.Offline) { return true; }
          string url = "http://mapy.hiking.sk/";
          // Fetching the home page fills m_cookies, which later tile requests send back.
-         string html = Network.DownloadHtml(url, null, new string[] { "text/html" }, null, ref m_cookies);
+         string html = Network.DownloadHtml(url, null, new string[] { "text/html" }, null, out m_cookies);
          // An empty page means the site is unreachable, so the plugin refuses to start.
          if (String.IsNullOrEmpty(html)) { return false; }
          // If the server set no cookies, a fixed pair is added so tile requests still carry them.

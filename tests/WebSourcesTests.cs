@@ -1,0 +1,135 @@
+using System;
+using System.Drawing;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using GMapsApiMaps;
+using Xunit;
+
+namespace TerraIncognita.Tests
+{
+	/// <summary>
+	/// The web map sources against the tile stand-in, reached through the proxy setting as the
+	/// program does.
+	/// </summary>
+	public class WebSourcesTests
+	{
+		internal static readonly int ProxyPort = ((IPEndPoint)TileProxy.Program.Start(0).LocalEndpoint).Port;
+
+		internal static string UseProxyAndNewCache()
+		{
+			MainClass.Instance.Settings = new System.Collections.Generic.Dictionary<string, object> { { "Proxy_server", "127.0.0.1:" + ProxyPort } };
+			string cache = Path.Combine(Path.GetTempPath(), "ti-cache-" + Guid.NewGuid().ToString("N"));
+			CachedFiles.PathRoot = cache;
+			return cache;
+		}
+
+		internal static Bitmap WaitForTile(IMapSourcePlugin source, int x, int y, int level)
+		{
+			Bitmap arrived = null;
+			ManualResetEvent done = new ManualResetEvent(false);
+			Bitmap now = source.GetTileBitmap(x, y, level, delegate(int tx, int ty, int tl, Bitmap bmp) { arrived = bmp; done.Set(); });
+			if (now != null)
+				return now;
+			Assert.True(done.WaitOne(20000), "no tile came back");
+			return arrived;
+		}
+
+		[Fact]
+		public void ATileIsDownloadedThroughTheProxyAndThenComesFromTheCache()
+		{
+			string cache = UseProxyAndNewCache();
+			MapSourceOpenStreetMapStandard osm = new MapSourceOpenStreetMapStandard();
+			Assert.True(osm.Start());
+			Bitmap tile = WaitForTile(osm, 3, 5, 4);
+			Assert.NotNull(tile);
+			Assert.Equal(256, tile.Width);
+			string cached = Path.Combine(cache, "openstreetmap", "mapnik", "4", "3_5.png");
+			Assert.True(File.Exists(cached));
+
+			// Offline, the tile still comes, from the cache, at once.
+			Network.Offline = true;
+			try
+			{
+				Assert.NotNull(osm.GetTileBitmap(3, 5, 4, null));
+				Assert.Null(osm.GetTileBitmap(3, 6, 4, null));
+			}
+			finally
+			{
+				Network.Offline = false;
+			}
+		}
+
+		[Fact]
+		public void AMissingTileIsBuiltFromTheFourCachedTilesOfTheNextLevel()
+		{
+			UseProxyAndNewCache();
+			GoogleMaps.MapSourceSatellite satellite = new GoogleMaps.MapSourceSatellite();
+			// Without the https start page the source starts from its built-in tile lists.
+			Network.Offline = true;
+			Assert.True(satellite.Start());
+			Network.Offline = false;
+			for (int i = 0; i < 4; i++)
+				Assert.NotNull(WaitForTile(satellite, 2 + i % 2, 4 + i / 2, 5));
+			Network.Offline = true;
+			try
+			{
+				Bitmap parent = satellite.GetTileBitmap(1, 2, 4, null);
+				Assert.NotNull(parent);
+				Assert.Equal(256, parent.Width);
+			}
+			finally
+			{
+				Network.Offline = false;
+			}
+		}
+
+		[Fact]
+		public void EachLayerOfAUserDefinedFileBecomesASource()
+		{
+			string dir = Path.Combine(Path.GetTempPath(), "ti-ud-" + Guid.NewGuid().ToString("N"));
+			Directory.CreateDirectory(Path.Combine(dir, "UserDefined"));
+			File.WriteAllText(Path.Combine(dir, "UserDefined", "mine.xml"), @"<group name=""My maps"">
+ <layer><name>Roads</name><tile width=""256"" height=""256""/>
+  <zoomlevels><level id=""1"">1</level><level id=""2"">2</level></zoomlevels>
+  <calibration><tiles level=""1"" horizontal=""2"" vertical=""2""/><tiles level=""2"" horizontal=""4"" vertical=""4""/></calibration>
+  <url>http://tiles.example.org/%level/%x/%y.png</url></layer>
+ <layer base=""Roads""><name>Labels</name><tile width=""256"" height=""256""/>
+  <zoomlevels><level id=""1"">1</level></zoomlevels>
+  <calibration><tiles level=""1"" horizontal=""2"" vertical=""2""/></calibration>
+  <url>http://labels.example.org/%level/%x/%y.png</url></layer>
+</group>");
+			Assert.True(MapSource.Assign(typeof(UserDefined), Path.Combine(dir, "GMapsApiMaps.dll")));
+			IMapSourcePlugin roads = MapSource.WebPlugins.Find(p => p is UserDefined && p.Name == "Roads" && p.Group == "My maps");
+			IMapSourcePlugin labels = MapSource.WebPlugins.Find(p => p is UserDefined && p.Name == "Labels");
+			Assert.NotNull(roads);
+			Assert.Equal(new[] { "Roads" }, labels.IsLayerOnMaps);
+			Assert.Equal(2, roads.LevelNames.Length);
+
+			UseProxyAndNewCache();
+			roads.CurrentLevel = 1;
+			Assert.NotNull(WaitForTile(roads, 3, 2, 1));
+		}
+
+		[Fact]
+		public void TheShadedReliefIsOfferedOverTheHikingMap()
+		{
+			Assert.Contains(new MapSourceTuristautakHuMapedit().Name, new MapSourceTuristautakHuShading().IsLayerOnMaps);
+		}
+
+		[Fact]
+		public void APastedDirectionsLinkBecomesAStraightTrack()
+		{
+			UseProxyAndNewCache();
+			string html = Network.DownloadHtml("http://maps.google.com/maps?saddr=50.08,14.42&daddr=49.19,16.61", null);
+			html = html.Substring(html.IndexOf("window.gHomeVPage="));
+			WptTrack wptTrack = new WptTrack();
+			wptTrack.LoadGoogleMapsTrack(html);
+			TrackPoint[] points = wptTrack.Tracks[0].segments[0].points;
+			Assert.Equal(2, points.Length);
+			Assert.Equal(50.08, points[0].latitude, 4);
+			Assert.Equal(16.61, points[1].longitude, 4);
+		}
+	}
+}
