@@ -8,7 +8,7 @@ namespace TerraIncognita
 	/// </summary>
 	public class MyPluginSettings : ISettings
 	{
-		private Dictionary<string, object> m_settings;
+		protected Dictionary<string, object> m_settings;
 
 		public virtual string HumanName
 		{

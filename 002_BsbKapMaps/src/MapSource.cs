@@ -15,7 +15,7 @@ namespace BsbKapMaps
     /// A single-level map source for one chart file. Header data is set by Start, and tiles are
     /// built by a thread-pool loop from blocks of 256 image rows.
     /// </summary>
-    public class MapSource : IMapSourcePlugin
+    public class MapSource : IMapFileSourcePlugin
     {
         const int cTileSize = 256;
         string m_MapName = null;
@@ -44,6 +44,14 @@ namespace BsbKapMaps
         public string Group { get { return "Local filesystem"; } }
         public string Copyright { get { return null; } }
         public string[] IsLayerOnMaps { get { return null; } }
+        public int MenuOrder { get { return 100; } }
+        public string FileFilter { get { return "bsb.kap map files (*.kap)|*.kap"; } }
+        public string FilenameFullPath { get; private set; }
+
+        public bool IsMyFile(string filename)
+        {
+            return Path.GetExtension(filename).ToLower() == ".kap";
+        }
 
         public bool Start()
         {
@@ -60,7 +68,12 @@ namespace BsbKapMaps
                     return false;
                 path = f.FileName;
             }
+            return StartWithFile(path);
+        }
 
+        public bool StartWithFile(string path)
+        {
+            FilenameFullPath = path;
             int status = FormMainUI.StatusText("Loading map " + Path.GetFileName(path));
             FormMainUI.WaitState = true;
             Application.DoEvents();

@@ -256,7 +256,7 @@ namespace JnxMaps
 			get { return Int32.MaxValue; }
 		}
 
-		public System.Collections.Generic.Dictionary<string, object> Settings
+		public override System.Collections.Generic.Dictionary<string, object> Settings
 		{
 			get { return null; }
 			set { }

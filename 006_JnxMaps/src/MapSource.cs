@@ -9,7 +9,7 @@ using Size = TerraIncognita.Size;
 
 namespace JnxMaps
 {
-	public class MapSource : MyPluginSettings, IMapSourcePlugin
+	public class MapSource : MyPluginSettings, IMapFileSourcePlugin
 	{
 		struct stGrid
 		{
@@ -56,6 +56,23 @@ namespace JnxMaps
 			get { return null; }
 		}
 
+		public int MenuOrder
+		{
+			get { return 100; }
+		}
+
+		public string FileFilter
+		{
+			get { return "Garmin JNX files (*.jnx)|*.jnx"; }
+		}
+
+		public string FilenameFullPath { get; private set; }
+
+		public bool IsMyFile(string filename)
+		{
+			return Path.GetExtension(filename).ToLower() == ".jnx";
+		}
+
 		public bool Start()
 		{
 			string filename;
@@ -70,7 +87,12 @@ namespace JnxMaps
 				if (fd.ShowDialog() != DialogResult.OK) return false;
 				filename = fd.FileName;
 			}
+			return StartWithFile(filename);
+		}
 
+		public bool StartWithFile(string filename)
+		{
+			FilenameFullPath = filename;
 			int ms = FormMainUI.StatusText("Loading map " + Path.GetFileName(filename));
 			FormMainUI.WaitState = true;
 			Application.DoEvents();
@@ -312,8 +334,7 @@ namespace JnxMaps
 			if (index < 0)
 			{
 				Rectangle rect;
-				// The bound box is read for m_zoomLevel, not for level.
-				stBoundBoxDouble bounds_d = m_jnxFile.GetBoundBox(m_zoomLevel, out rect);
+				stBoundBoxDouble bounds_d = m_jnxFile.GetBoundBox(level, out rect);
 				index = m_jnxFile.GetTileIndex(level, new Point(
 					rect.X + x * m_TileSize[level].Width + m_TileSize[level].Width / 2,
 					rect.Y + y * m_TileSize[level].Height + m_TileSize[level].Height / 2));
@@ -343,7 +364,7 @@ namespace JnxMaps
 
 		#region Settings
 
-		public System.Collections.Generic.Dictionary<string, object> Settings
+		public override System.Collections.Generic.Dictionary<string, object> Settings
 		{
 			get { return null; }
 			set { }

@@ -75,4 +75,54 @@ namespace JnxMaps
 		public double Right { get { return longitudeRight; } }
 		public double Bottom { get { return latitudeBottom; } }
 	}
+
+	/// <summary>
+	/// The file header, with the names of the map loader info block and the tile count of each
+	/// level.
+	/// </summary>
+	struct stFileHeader
+	{
+		public int formatVersion;
+		public uint deviceID;
+		public stBoundBoxInt32 boundBox;
+		public int detailLevels;
+		public int productId;
+		public int[] levelTilesCount;
+		public string guid;
+		public string productName;
+		public string productDescription;
+		public string detailLevel;
+		public string copyright;
+	}
+
+	/// <summary>
+	/// One detail level: where its tile table lies, its scale and names, and its tiles with the
+	/// boxes they cover, in coordinates and in pixels.
+	/// </summary>
+	struct stLevel
+	{
+		public uint tileDescriptionTablesOffset;
+		public uint scaleValue;
+		public string name;
+		public string description;
+		public string copyright;
+		public stBoundBoxInt32 boundBox;
+		public System.Drawing.Rectangle bitmapBox;
+		public stTileImage[] tiles;
+	}
+
+	/// <summary>
+	/// One tile: its size, where its JPEG data lies in the file, its box, and its pixel position
+	/// in the level.
+	/// </summary>
+	struct stTileImage
+	{
+		public int width;
+		public int height;
+		public int byteSize;
+		public uint byteOffset;
+		public stBoundBoxInt32 boundBox;
+		public int x;
+		public int y;
+	}
 }

@@ -9,7 +9,7 @@ namespace OziExplorerMaps
 	/// <summary>
 	///  Provides map source from oziexplorer map files
 	/// </summary>
-	public class BitmapMapsSource : MapSource, IMapSourcePlugin
+	public class BitmapMapsSource : MapSource, IMapFileSourcePlugin
 	{
 		private const int MinTileSize = 128;
 		private const int MaxZoomDivider = (1 << 2);
@@ -70,12 +70,44 @@ namespace OziExplorerMaps
 			}
 		}
 		//*******************************************************************************
+		public string FileFilter
+		{
+			get
+			{
+				return "OziExplorer map files (*.map)|*.map";
+			}
+		}
+		//*******************************************************************************
+		public bool IsMyFile(string filename)
+		{
+			if (!filename.ToLower().EndsWith(".map"))
+			{
+				return false;
+			}
+			string image = ImageFile(filename);
+			return image != null && !image.ToLower().EndsWith(".ogf2");
+		}
+		//*******************************************************************************
 		public bool Start()
 		{
 			if (!StartParseMap())
 			{
 				return false;
 			}
+			return LoadMap();
+		}
+		//*******************************************************************************
+		public bool StartWithFile(string filename)
+		{
+			if (!ParseMap(filename))
+			{
+				return false;
+			}
+			return LoadMap();
+		}
+		//*******************************************************************************
+		private bool LoadMap()
+		{
 			int state = FormMainUI.StatusText("Loading map " + m_MapName);
 			FormMainUI.WaitState = true;
 			System.Windows.Forms.Application.DoEvents();

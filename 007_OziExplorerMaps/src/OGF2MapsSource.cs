@@ -8,7 +8,7 @@ using TerraIncognita;
 namespace OziExplorerMaps
 {
 	// SmartComGPS map source files
-	public class Ogf2MapsSource : MapSource, IMapSourcePlugin
+	public class Ogf2MapsSource : MapSource, IMapFileSourcePlugin
 	{
 		private int MaxZoomLevel = 7;
 		private Ogf2Lib m_ogf2;
@@ -54,13 +54,44 @@ namespace OziExplorerMaps
 			}
 		}
 		//*******************************************************************************
+		public string FileFilter
+		{
+			get
+			{
+				return "SmartComGPS map files (*.map)|*.map";
+			}
+		}
+		//*******************************************************************************
+		public bool IsMyFile(string filename)
+		{
+			if (!filename.ToLower().EndsWith(".map"))
+			{
+				return false;
+			}
+			string image = ImageFile(filename);
+			return image != null && image.ToLower().EndsWith(".ogf2");
+		}
+		//*******************************************************************************
 		public bool Start()
 		{
 			if (!StartParseMap())
 			{
 				return false;
 			}
-
+			return LoadMap();
+		}
+		//*******************************************************************************
+		public bool StartWithFile(string filename)
+		{
+			if (!ParseMap(filename))
+			{
+				return false;
+			}
+			return LoadMap();
+		}
+		//*******************************************************************************
+		private bool LoadMap()
+		{
 			int state = FormMainUI.StatusText("Loading map " + m_MapName);
 			FormMainUI.WaitState = true;
 			Application.DoEvents();
@@ -230,9 +261,8 @@ namespace OziExplorerMaps
 		//*******************************************************************************
 		public Bitmap GetTileBitmap(int x, int y, int level, delegateTileDownloaded callback)
 		{
-			// The level argument is ignored, and the tile is always read from the current zoom
-			// level synchronously, so the callback is never used.
-			return m_ogf2.GetTile(MaxZoomLevel - m_zoomLevel, x, y);
+			// The tile is read synchronously, so the callback is never used.
+			return m_ogf2.GetTile(MaxZoomLevel - level, x, y);
 		}
 		//*******************************************************************************
 		public Dictionary<string, object> Settings

@@ -1,0 +1,105 @@
+using System;
+using System.Drawing;
+using System.IO;
+using System.Threading;
+using Xunit;
+
+namespace TerraIncognita.Tests
+{
+	public class MapFileTests
+	{
+		static Bitmap WaitForTile(IMapSourcePlugin source, int x, int y, int level)
+		{
+			Bitmap arrived = null;
+			ManualResetEvent done = new ManualResetEvent(false);
+			Bitmap now = source.GetTileBitmap(x, y, level, delegate(int tx, int ty, int tl, Bitmap bmp) { arrived = bmp; done.Set(); });
+			if (now != null)
+				return now;
+			Assert.True(done.WaitOne(20000), "no tile came back");
+			return arrived;
+		}
+
+		/// <summary>
+		/// The mapping the program builds for a source at a level (MainClass.SetZoomLevel).
+		/// </summary>
+		static Mapping MappingOf(IMapSourcePlugin source)
+		{
+			int w, h;
+			bool square;
+			source.GetProjectionTilesCount(out w, out h, out square);
+			Mapping mapping = new Mapping();
+			mapping.SetMapParameters(w * source.TileSize.Width, h * source.TileSize.Height);
+			Assert.True(mapping.InitializeProjection(source));
+			return mapping;
+		}
+
+		static void AssertAt(Mapping mapping, int x, int y, double latitude, double longitude)
+		{
+			EarthPosition p = mapping.Pixel2Earth(x, y);
+			Assert.Equal(latitude, p.latitude, 2);
+			Assert.Equal(longitude, p.longitude, 2);
+		}
+
+		[Fact]
+		public void AKapChartShowsItsColoursAtTheRightPlace()
+		{
+			string kap = MapFiles.Kap(MapFiles.NewFolder());
+			BsbKapMaps.MapSource bsb = new BsbKapMaps.MapSource();
+			Assert.True(bsb.IsMyFile(kap));
+			Assert.True(App.Run(() => bsb.StartWithFile(kap)));
+			Mapping mapping = MappingOf(bsb);
+			AssertAt(mapping, 0, 0, 50.5, 14.0);
+			AssertAt(mapping, 512, 300, 50.0, 15.0);
+			Bitmap left = WaitForTile(bsb, 0, 0, 0);
+			Assert.Equal(Color.FromArgb(255, 0, 0).ToArgb(), left.GetPixel(10, 10).ToArgb());
+			Bitmap right = WaitForTile(bsb, 1, 0, 0);
+			Assert.Equal(Color.FromArgb(0, 0, 255).ToArgb(), right.GetPixel(10, 10).ToArgb());
+			bsb.Finish();
+		}
+
+		[Fact]
+		public void AnOziExplorerMapShowsItsImageCalibrated()
+		{
+			string map = MapFiles.OziMap(MapFiles.NewFolder(), "valley.png");
+			OziExplorerMaps.BitmapMapsSource ozi = new OziExplorerMaps.BitmapMapsSource();
+			OziExplorerMaps.Ogf2MapsSource ogf2 = new OziExplorerMaps.Ogf2MapsSource();
+			Assert.True(ozi.IsMyFile(map));
+			Assert.False(ogf2.IsMyFile(map));
+			Assert.NotNull(ozi.Settings);
+			Assert.True(App.Run(() => ozi.StartWithFile(map)));
+			Assert.Equal(new[] { 1000f, 500f, 250f }, ozi.LevelResolutions);
+			Mapping mapping = MappingOf(ozi);
+			AssertAt(mapping, 600, 400, 48.0, 18.0);
+			Assert.True(App.WaitFor(() => { try { ozi.GetTileBitmap(9, 9, 0, null); return true; } catch (NullReferenceException) { return false; } }));
+			Bitmap tile = WaitForTile(ozi, 0, 0, 2);
+			Assert.Equal(Color.Lime.ToArgb(), tile.GetPixel(5, 5).ToArgb());
+			ozi.Finish();
+		}
+
+		[Fact]
+		public void ASmartComMapRunsThroughItsTiles()
+		{
+			string map = MapFiles.OziMap(MapFiles.NewFolder(), "valley.ogf2");
+			OziExplorerMaps.Ogf2MapsSource ogf2 = new OziExplorerMaps.Ogf2MapsSource();
+			Assert.True(ogf2.IsMyFile(map));
+			Assert.True(App.Run(() => ogf2.StartWithFile(map)));
+			// 600 px: full size, half and quarter, most detailed last
+			Assert.Equal(3, ogf2.LevelNames.Length);
+			ogf2.CurrentLevel = 2;
+			Mapping mapping = MappingOf(ogf2);
+			Assert.Equal(48.0, mapping.Pixel2Earth(600, 400).latitude, 3);
+			// A tile of another level than the current one, as a saved map asks for it.
+			Assert.Equal(Color.Yellow.ToArgb(), ogf2.GetTileBitmap(0, 0, 0, null).GetPixel(100, 10).ToArgb());
+			Assert.Equal(Color.Lime.ToArgb(), ogf2.GetTileBitmap(0, 0, 2, null).GetPixel(200, 10).ToArgb());
+			ogf2.Finish();
+		}
+
+		[Fact]
+		public void TheCommonDividersGiveATileThatCutsTheImageEvenly()
+		{
+			Assert.Equal(new[] { 2, 2, 2, 5, 5 }, OziExplorerMaps.Primes.FindCommonDividers(new[] { 1000, 600 }));
+			Assert.Equal(200, OziExplorerMaps.Primes.FindBiggestDivider(new[] { 1000, 600 }, new[] { 2, 2, 2, 5, 5 }));
+			Assert.Empty(OziExplorerMaps.Primes.FindCommonDividers(new[] { 7, 9 }));
+		}
+	}
+}
