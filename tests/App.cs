@@ -33,6 +33,16 @@ namespace TerraIncognita.Tests
 		private static void Start()
 		{
 			Environment.SetEnvironmentVariable("XDG_DATA_HOME", DataHome);
+			Console.WriteLine("entry: " + Assembly.GetEntryAssembly().Location);
+			// The plug-ins, as Plugins.ScanPlugins hands them on, before the window shows.
+			foreach (Type plugin in new Type[] { typeof(BsbKapMaps.MapSource), typeof(GMapsApiMaps.UserDefined), typeof(GoogleMaps.MapSourceSatellite), typeof(JnxMaps.MapSave), typeof(OziExplorerMaps.Ogf2MapsSource) })
+			{
+				foreach (Type t in plugin.Assembly.GetTypes())
+				{
+					if (t.IsPublic && t.IsClass && !t.IsAbstract && !MapSource.Assign(t, t.Assembly.Location) && !MapSave.Assign(t, t.Assembly.Location))
+						Devices.Assign(t, t.Assembly.Location);
+				}
+			}
 			ManualResetEvent shown = new ManualResetEvent(false);
 			Thread ui = new Thread(delegate()
 			{
@@ -79,6 +89,41 @@ namespace TerraIncognita.Tests
 					}
 				}
 				throw new MissingMethodException(method);
+			});
+		}
+
+		/// <summary>
+		/// While the action runs on the window's thread, a dialog of the named type that opens is
+		/// handed to answer, which sets its fields and closes it.
+		/// </summary>
+		public static void RunAnswering(string dialogType, Action<Form> answer, Action action)
+		{
+			Run(delegate()
+			{
+				System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer();
+				timer.Interval = 100;
+				timer.Tick += delegate
+				{
+					foreach (Form open in Application.OpenForms)
+					{
+						if (open.GetType().Name == dialogType && open.Visible)
+						{
+							timer.Stop();
+							answer(open);
+							return;
+						}
+					}
+				};
+				timer.Start();
+				try
+				{
+					action();
+				}
+				finally
+				{
+					timer.Stop();
+					timer.Dispose();
+				}
 			});
 		}
 

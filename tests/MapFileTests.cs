@@ -101,5 +101,68 @@ namespace TerraIncognita.Tests
 			Assert.Equal(200, OziExplorerMaps.Primes.FindBiggestDivider(new[] { 1000, 600 }, new[] { 2, 2, 2, 5, 5 }));
 			Assert.Empty(OziExplorerMaps.Primes.FindCommonDividers(new[] { 7, 9 }));
 		}
+	
+		[Fact]
+		public void AMapFileOpensWithThePlugInThatTakesIt()
+		{
+			string dir = MapFiles.NewFolder();
+			string kap = MapFiles.Kap(dir);
+			string map = MapFiles.OziMap(dir, "valley.png");
+			App.Call("OpenMapFile", map);
+			Assert.IsType<OziExplorerMaps.BitmapMapsSource>(MainClass.Instance.MapSource);
+			App.Call("OpenMapFile", kap);
+			Assert.IsType<BsbKapMaps.MapSource>(MainClass.Instance.MapSource);
+			// A file no plug-in takes changes nothing.
+			string other = Path.Combine(dir, "notes.txt");
+			File.WriteAllText(other, "no map");
+			App.Call("OpenMapFile", other);
+			Assert.IsType<BsbKapMaps.MapSource>(MainClass.Instance.MapSource);
+		}
+
+		[Fact]
+		public void ASelectedAreaSavedAsJnxOpensAgainAtTheSamePlace()
+		{
+			string dir = MapFiles.NewFolder();
+			string kap = MapFiles.Kap(dir);
+			string jnx = Path.Combine(dir, "saved.jnx");
+			App.Call("OpenMapFile", kap);
+			// The user looks at the map before saving it: the chart queues a tile only once, for
+			// whoever asked first, so the view's tiles are let in before the save asks again.
+			System.Threading.Thread.Sleep(1500);
+			App.Run(() => MainClass.Selection.SetSelectionRectangle(14.1, 50.45, 14.9, 50.1));
+			JnxMaps.MapSave save = new JnxMaps.MapSave();
+			bool configured = false;
+			App.RunAnswering("FormConfigure", delegate(System.Windows.Forms.Form dlg)
+			{
+				configured = true;
+				dlg.DialogResult = System.Windows.Forms.DialogResult.OK;
+			}, () => MainClass.Instance.SaveMap(save, jnx));
+			Assert.True(configured);
+			Assert.True(App.WaitFor(delegate()
+			{
+				try
+				{
+					byte[] bytes = File.ReadAllBytes(jnx);
+					return bytes.Length > 8 && System.Text.Encoding.ASCII.GetString(bytes, bytes.Length - 8, 8) == "BirdsEye";
+				}
+				catch (IOException)
+				{
+					return false;
+				}
+			}, 60000), "the JNX file was not finished" + App.Run(delegate() { string t = ""; foreach (System.Windows.Forms.Form f in System.Windows.Forms.Application.OpenForms) { t += "|" + f.GetType().Name + ":" + f.Text; foreach (System.Windows.Forms.Control c in f.Controls) t += "/" + c.Text; } return t; }));
+
+			JnxMaps.MapSource read = new JnxMaps.MapSource();
+			Assert.True(read.IsMyFile(jnx));
+			Assert.True(App.Run(() => read.StartWithFile(jnx)));
+			Assert.Single(read.LevelNames);
+			Mapping mapping = MappingOf(read);
+			// The saved tiles are whole tiles of the chart: its top left corner is among them.
+			AssertAt(mapping, read.ReferencePoints[0].x, read.ReferencePoints[0].y, 50.5, 14.0);
+			AssertAt(mapping, read.ReferencePoints[0].x + 512, read.ReferencePoints[0].y + 300, 50.0, 15.0);
+			Bitmap tile = read.GetTileBitmap(0, 0, 0, null);
+			Color red = tile.GetPixel(20, 20);
+			Assert.True(red.R > 200 && red.B < 60, red.ToString());
+			read.Finish();
+		}
 	}
 }

@@ -435,6 +435,8 @@ namespace TerraIncognita
             // Open the settings file
             string appData = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
             appData = System.IO.Path.Combine(appData, "TerraIncognita");
+            // At the first start the folder is made, for the files below.
+            Directory.CreateDirectory(appData);
             m_settingsFilePath = System.IO.Path.Combine(appData, "settings.xml");
             m_RecentFilesFilePath = System.IO.Path.Combine(appData, "recentfiles.txt");
             SelectionHistoryFilePath = System.IO.Path.Combine(appData, "selectionareas.txt");

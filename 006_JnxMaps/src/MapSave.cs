@@ -284,7 +284,8 @@ namespace JnxMaps
 		{
 			m_mapSourceName = values["map_name"];
 			m_mapSourceDescription = values["map_description"];
-			m_mapSourceCopyright = values["copyright"];
+			// A map without copyright (a map file) has none; the file takes an empty text.
+			m_mapSourceCopyright = values["copyright"] ?? string.Empty;
 
 			FormConfigure fcfg = new FormConfigure();
 			fcfg.ZoomLevels = values["zoom_levels"];
