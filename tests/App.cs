@@ -35,7 +35,7 @@ namespace TerraIncognita.Tests
 			Environment.SetEnvironmentVariable("XDG_DATA_HOME", DataHome);
 			Console.WriteLine("entry: " + Assembly.GetEntryAssembly().Location);
 			// The plug-ins, as Plugins.ScanPlugins hands them on, before the window shows.
-			foreach (Type plugin in new Type[] { typeof(BsbKapMaps.MapSource), typeof(GMapsApiMaps.UserDefined), typeof(GoogleMaps.MapSourceSatellite), typeof(JnxMaps.MapSave), typeof(OziExplorerMaps.Ogf2MapsSource) })
+			foreach (Type plugin in new Type[] { typeof(BsbKapMaps.MapSource), typeof(GMapsApiMaps.UserDefined), typeof(GoogleMaps.MapSourceSatellite), typeof(JnxMaps.MapSave), typeof(OziExplorerMaps.Ogf2MapsSource), typeof(GarminOldDevice.Device) })
 			{
 				foreach (Type t in plugin.Assembly.GetTypes())
 				{
@@ -90,6 +90,14 @@ namespace TerraIncognita.Tests
 				}
 				throw new MissingMethodException(method);
 			});
+		}
+
+		/// <summary>
+		/// A control or field of the main window.
+		/// </summary>
+		public static T Field<T>(string name)
+		{
+			return (T)typeof(FormMainUI).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(Form);
 		}
 
 		/// <summary>

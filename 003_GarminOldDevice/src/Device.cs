@@ -198,6 +198,8 @@ namespace GarminOldDevice
 		private void DeviceTurnOff_Click(object sender, EventArgs e)
 		{
 			m_garmin.TurnOff();
+			// The receiver is off: the link ends, and the menu goes back to Device.
+			IsActive = false;
 		}
 		private void DeviceExportWpt_Click(object sender, EventArgs e)
 		{

@@ -2829,7 +2829,9 @@ namespace GarminOldDevice
                                 p.position = pData.posn;
                                 p.time = pData.time;
                                 p.alt = pData.alt;
-                                p.new_segment = false;
+                                // These points carry no segment flag: the track's first point
+                                // starts its one segment.
+                                p.new_segment = track.points.Count == 0;
                                 track.points.Add(p);
                             }
                             break;
@@ -2840,7 +2842,9 @@ namespace GarminOldDevice
                                 p.position = pData.posn;
                                 p.time = pData.time;
                                 p.alt = pData.alt;
-                                p.new_segment = false;
+                                // These points carry no segment flag: the track's first point
+                                // starts its one segment.
+                                p.new_segment = track.points.Count == 0;
                                 track.points.Add(p);
                             }
                             break;
