@@ -20,13 +20,12 @@ namespace TerraIncognita.Tests
 		}
 
 		/// <summary>
-		/// A 512 x 300 BSB/KAP chart, Mercator on WGS 84, from 50.5N 14E (top left) to 50N 15E
-		/// (bottom right): its left half in colour 1 (red), its right half in colour 2 (blue),
-		/// written as runs.
+		/// A BSB/KAP chart, 512 x 300 unless given, Mercator on WGS 84, from 50.5N 14E (top left)
+		/// to 50N 15E (bottom right): its left half in colour 1 (red), its right half in colour 2
+		/// (blue), written as runs.
 		/// </summary>
-		internal static string Kap(string dir)
+		internal static string Kap(string dir, int width = 512, int height = 300)
 		{
-			const int width = 512, height = 300;
 			MemoryStream file = new MemoryStream();
 			byte[] header = Encoding.ASCII.GetBytes(
 				"! test chart\r\n" +

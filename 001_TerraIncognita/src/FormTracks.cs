@@ -300,9 +300,9 @@ namespace TerraIncognita
                 this.MaximumSize
                     = new Size(Math.Max(totalWidth, panelWidth) + Width - m_listbox.ClientSize.Width + 16,
                                Screen.PrimaryScreen.WorkingArea.Height);
-                // The width is requested at int.MaxValue so that it clamps to the MaximumSize just
-                // computed, which opens the form at full width.
-                this.Width = int.MaxValue;
+                // The form opens at the MaximumSize just computed, at full width (Mono does not
+                // clamp a wider request to it).
+                this.Width = this.MaximumSize.Width;
                 this.AutoScroll = true;
                 this.AutoScrollMinSize = new Size(Math.Max(totalWidth + 2, panelWidth), 70);
 			}

@@ -237,9 +237,9 @@ if (colWidth == null)
 		width = ctrl.Right;
 		}
 	this.MaximumSize = new Size(Math.Max(total,width) + this.Width - m_listbox.ClientSize.Width + 16, Screen.PrimaryScreen.WorkingArea.Height);
-	// Asking for int.MaxValue makes the form clamp to the MaximumSize set just above, so the
-	// window opens at the full width of all columns.
-	this.Width = int.MaxValue;
+	// The window opens at the MaximumSize set just above, the full width of all columns (Mono
+	// does not clamp a wider request to it).
+	this.Width = this.MaximumSize.Width;
 	this.AutoScroll = true;
 	this.AutoScrollMinSize = new Size(Math.Max(total+2,width), 70);
 	}
