@@ -98,7 +98,8 @@ namespace TerraIncognita
 
 		private void m_listbox_Click(object sender, EventArgs e)
 		{
-			System.Drawing.Point pt = ((MouseEventArgs)e).Location;
+			// Mono raises Click with plain EventArgs, so the point is taken from the mouse.
+			System.Drawing.Point pt = m_listbox.PointToClient(Control.MousePosition);
 			int index = m_listbox.IndexFromPoint(pt);
 			if (index < 0 || index >= m_listbox.Items.Count)
 			{

@@ -64,7 +64,8 @@ m_listbox.EndUpdate();
 
 private void m_listbox_Click(object sender, EventArgs e)
 {
-Point pt = ((MouseEventArgs)e).Location;
+// Mono raises Click with plain EventArgs, so the point is taken from the mouse.
+Point pt = m_listbox.PointToClient(Control.MousePosition);
 
 int index = m_listbox.IndexFromPoint(pt);
 if (index < 0 || index >= m_listbox.Items.Count)

@@ -81,7 +81,8 @@ namespace BsbKapMaps
             m_rowIndex = null;
             // A chart opened before leaves neither its calibration nor its decoded rows.
             m_referencePoints = null;
-            m_bitmapBlocks.Clear();
+            lock (this)
+                m_bitmapBlocks.Clear();
             using (var reader = new StreamReader(path, System.Text.Encoding.ASCII))
             {
                 var lines = new List<string>();
