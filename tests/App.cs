@@ -57,6 +57,9 @@ namespace TerraIncognita.Tests
 			ui.Start();
 			if (!shown.WaitOne(60000))
 				throw new TimeoutException("the main window did not show");
+			// Shown is raised as OnShown begins; what it does after (plug-ins, settings) is
+			// done when the window's thread takes the next call.
+			s_form.Invoke(new MethodInvoker(delegate { }));
 		}
 
 		public static void Run(Action action)

@@ -131,5 +131,27 @@ namespace TerraIncognita.Tests
 			Assert.Equal(50.08, points[0].latitude, 4);
 			Assert.Equal(16.61, points[1].longitude, 4);
 		}
+	
+		[Fact]
+		public void SavingASelectedAreaWithTheDummyFillsTheCacheAndClearingEmptiesIt()
+		{
+			FormMainUI form = App.Form;
+			string cache = UseProxyAndNewCache();
+			IMapSourcePlugin osm = MapSource.WebPlugins.Find(p => p.Name == "Standard (Mapnik)");
+			// Map source ▸ OpenStreetMap ▸ Standard (Mapnik), then a small area at level 6, away
+			// from the view (whose tiles the window fetches again after clearing)
+			Assert.True((bool)App.Call("MapSourceChanging", osm));
+			App.Call("MapSourceChanged", osm);
+			App.Run(() => MainClass.Instance.SetZoomLevel(6, new EarthPosition(-30, -60)));
+			App.Run(() => MainClass.Selection.SetSelectionRectangle(14.3, 50.15, 14.6, 50.0));
+			// File ▸ Save map ▸ Dummy - without saving
+			App.Run(() => MainClass.Instance.SaveMap(MapSave.Plugins[0], string.Empty));
+			// 50.0 to 50.15N, 14.3 to 14.6E lie in the level 6 tile 34, 21
+			string saved = Path.Combine(cache, "openstreetmap", "mapnik", "6", "34_21.png");
+			Assert.True(App.WaitFor(() => File.Exists(saved), 30000));
+			// Map source ▸ Clear cache ▸ current map
+			App.Call("MnuClearCacheCurrentMap_Click", null, EventArgs.Empty);
+			Assert.True(App.WaitFor(() => !File.Exists(saved)));
+		}
 	}
 }
