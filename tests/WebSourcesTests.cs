@@ -153,5 +153,42 @@ namespace TerraIncognita.Tests
 			App.Call("MnuClearCacheCurrentMap_Click", null, EventArgs.Empty);
 			Assert.True(App.WaitFor(() => !File.Exists(saved)));
 		}
+	
+		static System.Windows.Forms.ToolStripMenuItem MapMenuItem(System.Windows.Forms.ToolStripItemCollection items, string name)
+		{
+			foreach (System.Windows.Forms.ToolStripItem item in items)
+			{
+				System.Windows.Forms.ToolStripMenuItem menu = item as System.Windows.Forms.ToolStripMenuItem;
+				if (menu == null)
+					continue;
+				if (menu.Tag is IMapSourcePlugin && ((IMapSourcePlugin)menu.Tag).Name == name)
+					return menu;
+				System.Windows.Forms.ToolStripMenuItem inside = MapMenuItem(menu.DropDownItems, name);
+				if (inside != null)
+					return inside;
+			}
+			return null;
+		}
+
+		[Fact]
+		public void AnOverlayIsDrawnOverItsBaseMap()
+		{
+			FormMainUI form = App.Form;
+			string cache = UseProxyAndNewCache();
+			System.Windows.Forms.ToolStripMenuItem menu = App.Field<System.Windows.Forms.ToolStripMenuItem>("MnuMapSource");
+			// Map source ▸ www.turistautak.hu ▸ the hiking map, then its shaded relief
+			App.Call("MapSourceMenuItem_Click", MapMenuItem(menu.DropDownItems, new MapSourceTuristautakHuMapedit().Name), EventArgs.Empty);
+			App.Run(() => MainClass.Instance.SetZoomLevel(3, new EarthPosition(47.5, 19.0)));
+			System.Windows.Forms.ToolStripMenuItem shading = MapMenuItem(menu.DropDownItems, new MapSourceTuristautakHuShading().Name);
+			Assert.StartsWith("+ ", shading.Text);
+			App.Call("MapSourceMenuItem_Click", shading, EventArgs.Empty);
+			Assert.True(shading.Checked);
+			App.Run(() => form.Refresh());
+			// Both the map's and the layer's tiles are fetched for the view.
+			Assert.True(App.WaitFor(() => Directory.Exists(Path.Combine(cache, "turistautak", "shading"))
+				&& Directory.GetFiles(Path.Combine(cache, "turistautak", "shading"), "*", SearchOption.AllDirectories).Length > 0));
+			App.Call("MapSourceMenuItem_Click", shading, EventArgs.Empty);
+			Assert.False(shading.Checked);
+		}
 	}
 }
