@@ -203,5 +203,22 @@ namespace TerraIncognita.Tests
 			Assert.Equal("50\u00b030'45.0\"N 14\u00b015'00.0\"W", p.ToString("D.M.S", "WGS 84"));
 			Assert.StartsWith("28U ", p.ToString("UTM", "WGS 84"));
 		}
+	
+		[Fact]
+		public void AClickOnTheMapMovesTheWaypointBeingEdited()
+		{
+			Waypoint wpt = new Waypoint(new EarthPosition(50.45, 14.05)) { name = "moved", visible = true };
+			FormMainUI.LoadWaypoints(new List<Waypoint> { wpt });
+			App.Run(() => FormWptDetail.Open(App.Form, wpt));
+			// a left click on the map at the position of 50.1N 14.9E
+			Mapping mapping = (Mapping)MainClassField("m_mapping");
+			Mapping.stPixelPosition pixel = mapping.Earth2Pixel(14.9, 50.1);
+			App.Run(() => typeof(MainClass).GetMethod("m_mapControl_MapClick", BindingFlags.Instance | BindingFlags.NonPublic)
+				.Invoke(MainClass.Instance, new object[] { pixel.x, pixel.y, MouseButtons.Left, false }));
+			App.Run(() => Control<Button>(FormWptDetail.Instance, "BtnOk").PerformClick());
+			Assert.Equal(50.1, wpt.latitude, 3);
+			Assert.Equal(14.9, wpt.longitude, 3);
+			Assert.True(wpt.modified);
+		}
 	}
 }

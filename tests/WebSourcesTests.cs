@@ -190,5 +190,38 @@ namespace TerraIncognita.Tests
 			App.Call("MapSourceMenuItem_Click", shading, EventArgs.Empty);
 			Assert.False(shading.Checked);
 		}
+	
+		[Fact]
+		public void MapsAroundAWaypointAreSavedInTheFormatChosen()
+		{
+			FormMainUI form = App.Form;
+			string cache = UseProxyAndNewCache();
+			IMapSourcePlugin osm = MapSource.WebPlugins.Find(p => p.Name == "Standard (Mapnik)");
+			Assert.True((bool)App.Call("MapSourceChanging", osm));
+			App.Call("MapSourceChanged", osm);
+			App.Run(() => MainClass.Instance.SetZoomLevel(6, new EarthPosition(-30, -60)));
+			// The waypoint window's "save maps": the dialog, then the maps (the file name
+			// asked in between is given here).
+			IMapSavePlugin plugin = null;
+			double perimeter = 0;
+			App.RunAnswering("FormSaveMapWaypoint", delegate(System.Windows.Forms.Form dlg)
+			{
+				((System.Windows.Forms.NumericUpDown)dlg.Controls.Find("NumPerimeter", true)[0]).Value = 500;
+				dlg.DialogResult = System.Windows.Forms.DialogResult.OK;
+			}, delegate()
+			{
+				FormSaveMapWaypoint frm = new FormSaveMapWaypoint();
+				if (frm.ShowDialog() == System.Windows.Forms.DialogResult.OK)
+				{
+					plugin = frm.SelectedPlugin;
+					perimeter = frm.Perimeter;
+				}
+			});
+			Assert.Same(MapSave.Plugins[0], plugin);
+			Assert.Equal(500, perimeter);
+			Waypoint home = new Waypoint(new EarthPosition(50.08, 14.42)) { name = "home" };
+			App.Run(() => MainClass.Instance.SaveMaps(plugin, Path.Combine(cache, "maps.x"), new[] { home }, perimeter, false));
+			Assert.True(App.WaitFor(() => File.Exists(Path.Combine(cache, "openstreetmap", "mapnik", "6", "34_21.png")), 30000));
+		}
 	}
 }
