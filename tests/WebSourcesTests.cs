@@ -1,6 +1,7 @@
 using System;
 using System.Drawing;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
@@ -121,17 +122,18 @@ namespace TerraIncognita.Tests
 		[Fact]
 		public void APastedDirectionsLinkBecomesAStraightTrack()
 		{
+			FormMainUI form = App.Form;
 			UseProxyAndNewCache();
-			string html = Network.DownloadHtml("http://maps.google.com/maps?saddr=50.08,14.42&daddr=49.19,16.61", null);
-			html = html.Substring(html.IndexOf("window.gHomeVPage="));
-			WptTrack wptTrack = new WptTrack();
-			wptTrack.LoadGoogleMapsTrack(html);
-			TrackPoint[] points = wptTrack.Tracks[0].segments[0].points;
+			// Waypoints,Tracks ▸ Paste maps.google track, with the link on the clipboard
+			App.Run(() => System.Windows.Forms.Clipboard.SetText("http://maps.google.com/maps?saddr=50.08,14.42&daddr=49.19,16.61"));
+			App.Call("MnuTrkWptPasteGoogleTrack_Click", null, EventArgs.Empty);
+			Track track = MainClass.WptTrack.Tracks.Last();
+			TrackPoint[] points = track.segments[0].points;
 			Assert.Equal(2, points.Length);
 			Assert.Equal(50.08, points[0].latitude, 4);
 			Assert.Equal(16.61, points[1].longitude, 4);
 		}
-	
+
 		[Fact]
 		public void SavingASelectedAreaWithTheDummyFillsTheCacheAndClearingEmptiesIt()
 		{
