@@ -8,17 +8,6 @@ namespace TerraIncognita.Tests
 {
 	public class MapFileTests
 	{
-		static Bitmap WaitForTile(IMapSourcePlugin source, int x, int y, int level)
-		{
-			Bitmap arrived = null;
-			ManualResetEvent done = new ManualResetEvent(false);
-			Bitmap now = source.GetTileBitmap(x, y, level, delegate(int tx, int ty, int tl, Bitmap bmp) { arrived = bmp; done.Set(); });
-			if (now != null)
-				return now;
-			Assert.True(done.WaitOne(20000), "no tile came back");
-			return arrived;
-		}
-
 		/// <summary>
 		/// The mapping the program builds for a source at a level (MainClass.SetZoomLevel).
 		/// </summary>
@@ -50,9 +39,9 @@ namespace TerraIncognita.Tests
 			Mapping mapping = MappingOf(bsb);
 			AssertAt(mapping, 0, 0, 50.5, 14.0);
 			AssertAt(mapping, 512, 300, 50.0, 15.0);
-			Bitmap left = WaitForTile(bsb, 0, 0, 0);
+			Bitmap left = WebSourcesTests.WaitForTile(bsb, 0, 0, 0);
 			Assert.Equal(Color.FromArgb(255, 0, 0).ToArgb(), left.GetPixel(10, 10).ToArgb());
-			Bitmap right = WaitForTile(bsb, 1, 0, 0);
+			Bitmap right = WebSourcesTests.WaitForTile(bsb, 1, 0, 0);
 			Assert.Equal(Color.FromArgb(0, 0, 255).ToArgb(), right.GetPixel(10, 10).ToArgb());
 			bsb.Finish();
 		}
@@ -71,7 +60,7 @@ namespace TerraIncognita.Tests
 			Mapping mapping = MappingOf(ozi);
 			AssertAt(mapping, 600, 400, 48.0, 18.0);
 			Assert.True(App.WaitFor(() => { try { ozi.GetTileBitmap(9, 9, 0, null); return true; } catch (NullReferenceException) { return false; } }));
-			Bitmap tile = WaitForTile(ozi, 0, 0, 2);
+			Bitmap tile = WebSourcesTests.WaitForTile(ozi, 0, 0, 2);
 			Assert.Equal(Color.Lime.ToArgb(), tile.GetPixel(5, 5).ToArgb());
 			ozi.Finish();
 		}
