@@ -134,17 +134,25 @@ namespace TerraIncognita.Tests
 			Assert.Equal(16.61, points[1].longitude, 4);
 		}
 
+		/// <summary>
+		/// Map source ▸ OpenStreetMap ▸ Standard (Mapnik), at level 6 far from Prague.
+		/// </summary>
+		static void ShowOpenStreetMapAwayFromPrague()
+		{
+			IMapSourcePlugin osm = MapSource.WebPlugins.Find(p => p.Name == "Standard (Mapnik)");
+			Assert.True((bool)App.Call("MapSourceChanging", osm));
+			App.Call("MapSourceChanged", osm);
+			App.Run(() => MainClass.Instance.SetZoomLevel(6, new EarthPosition(-30, -60)));
+		}
+
 		[Fact]
 		public void SavingASelectedAreaWithTheDummyFillsTheCacheAndClearingEmptiesIt()
 		{
 			FormMainUI form = App.Form;
 			string cache = UseProxyAndNewCache();
-			IMapSourcePlugin osm = MapSource.WebPlugins.Find(p => p.Name == "Standard (Mapnik)");
-			// Map source ▸ OpenStreetMap ▸ Standard (Mapnik), then a small area at level 6, away
-			// from the view (whose tiles the window fetches again after clearing)
-			Assert.True((bool)App.Call("MapSourceChanging", osm));
-			App.Call("MapSourceChanged", osm);
-			App.Run(() => MainClass.Instance.SetZoomLevel(6, new EarthPosition(-30, -60)));
+			// A small area at level 6, away from the view (whose tiles the window fetches again
+			// after clearing)
+			ShowOpenStreetMapAwayFromPrague();
 			App.Run(() => MainClass.Selection.SetSelectionRectangle(14.3, 50.15, 14.6, 50.0));
 			// File ▸ Save map ▸ Dummy - without saving
 			App.Run(() => MainClass.Instance.SaveMap(MapSave.Plugins[0], string.Empty));
@@ -198,10 +206,7 @@ namespace TerraIncognita.Tests
 		{
 			FormMainUI form = App.Form;
 			string cache = UseProxyAndNewCache();
-			IMapSourcePlugin osm = MapSource.WebPlugins.Find(p => p.Name == "Standard (Mapnik)");
-			Assert.True((bool)App.Call("MapSourceChanging", osm));
-			App.Call("MapSourceChanged", osm);
-			App.Run(() => MainClass.Instance.SetZoomLevel(6, new EarthPosition(-30, -60)));
+			ShowOpenStreetMapAwayFromPrague();
 			// The waypoint window's "save maps": the dialog, then the maps (the file name
 			// asked in between is given here).
 			IMapSavePlugin plugin = null;

@@ -80,33 +80,10 @@ namespace OziExplorerMaps
 		//*******************************************************************************
 		public bool IsMyFile(string filename)
 		{
-			if (!filename.ToLower().EndsWith(".map"))
-			{
-				return false;
-			}
-			string image = ImageFile(filename);
-			return image != null && !image.ToLower().EndsWith(".ogf2");
+			return IsMapWithImage(filename, false);
 		}
 		//*******************************************************************************
-		public bool Start()
-		{
-			if (!StartParseMap())
-			{
-				return false;
-			}
-			return LoadMap();
-		}
-		//*******************************************************************************
-		public bool StartWithFile(string filename)
-		{
-			if (!ParseMap(filename))
-			{
-				return false;
-			}
-			return LoadMap();
-		}
-		//*******************************************************************************
-		private bool LoadMap()
+		protected override bool LoadMap()
 		{
 			int state = FormMainUI.StatusText("Loading map " + m_MapName);
 			FormMainUI.WaitState = true;

@@ -35,6 +35,38 @@ namespace OziExplorerMaps
 		public string FilenameFullPath { get; private set; }
 
 		/// <summary>
+		/// Asks for a .map file, reads it and loads its image.
+		/// </summary>
+		public bool Start()
+		{
+			return StartParseMap() && LoadMap();
+		}
+
+		/// <summary>
+		/// Reads the .map file given and loads its image.
+		/// </summary>
+		public bool StartWithFile(string filename)
+		{
+			return ParseMap(filename) && LoadMap();
+		}
+
+		/// <summary>
+		/// Loads the image the .map file names, once it is read.
+		/// </summary>
+		protected abstract bool LoadMap();
+
+		/// <summary>
+		/// An OziExplorer .map file whose image is (or is not) a SmartComGPS .ogf2 container.
+		/// </summary>
+		protected static bool IsMapWithImage(string filename, bool ogf2)
+		{
+			if (!filename.ToLower().EndsWith(".map"))
+				return false;
+			string image = ImageFile(filename);
+			return image != null && image.ToLower().EndsWith(".ogf2") == ogf2;
+		}
+
+		/// <summary>
 		/// Asks for a .map file and reads it.
 		/// </summary>
 		protected bool StartParseMap()
