@@ -106,6 +106,12 @@ namespace TerraIncognita.Tests
 			File.WriteAllText(other, "no map");
 			App.Call("OpenMapFile", other);
 			Assert.IsType<BsbKapMaps.MapSource>(MainClass.Instance.MapSource);
+			// A .kap file the chart reader refuses leaves no status text and no wait cursor.
+			string notes = Path.Combine(dir, "notes.kap");
+			File.WriteAllText(notes, "no chart");
+			App.Call("OpenMapFile", notes);
+			Assert.DoesNotContain("notes.kap", App.Field<System.Windows.Forms.ToolStripStatusLabel>("StsTextBar").Text);
+			Assert.Equal(System.Windows.Forms.Cursors.Default, App.Run(() => App.Form.Cursor));
 		}
 
 		[Fact]

@@ -87,9 +87,13 @@ namespace TerraIncognita.Tests
 			App.Run(() => Clipboard.SetText("50.15N 14.35E"));
 			Menu("MnuGotoPasteLatLon_Click");
 			AssertCentre(50.15, 14.35);
+			// Plain numbers: latitude, then longitude, as the menu names them
+			App.Run(() => Clipboard.SetText("50.08, 14.42"));
+			Menu("MnuGotoPasteLatLon_Click");
+			AssertCentre(50.08, 14.42);
 			App.Run(() => Clipboard.SetText("no position"));
 			Menu("MnuGotoPasteLatLon_Click");
-			AssertCentre(50.15, 14.35);
+			AssertCentre(50.08, 14.42);
 		}
 
 		[Fact]

@@ -1021,7 +1021,18 @@ namespace TerraIncognita
         private void MnuGotoPasteLatLon_Click(object sender, EventArgs e)
         {
             // Text that is no position changes nothing.
-            EarthPosition pos = EarthPosition.Parse(Clipboard.GetText(TextDataFormat.Text));
+            string text = Clipboard.GetText(TextDataFormat.Text);
+            EarthPosition pos;
+            if (text.IndexOfAny(new char[] { 'N', 'S', 'E', 'W' }) > 0)
+                pos = EarthPosition.Parse(text);
+            else
+            {
+                // Two plain numbers, a space or a comma between them, are latitude then
+                // longitude as the menu names them; Parse reads them longitude first.
+                pos = EarthPosition.Parse(text.Replace(',', ' '));
+                if (pos != null)
+                    pos = new EarthPosition(pos.longitude, pos.latitude);
+            }
             if (pos != null)
                 MainClass.Instance.PositionCenter = pos;
         }

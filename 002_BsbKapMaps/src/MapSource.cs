@@ -77,7 +77,20 @@ namespace BsbKapMaps
             int status = FormMainUI.StatusText("Loading map " + Path.GetFileName(path));
             FormMainUI.WaitState = true;
             Application.DoEvents();
+            // Every way out, a refused file too, ends the status text and the wait state.
+            try
+            {
+                return ReadChart(path);
+            }
+            finally
+            {
+                FormMainUI.StatusText(status, null);
+                FormMainUI.WaitState = false;
+            }
+        }
 
+        bool ReadChart(string path)
+        {
             m_rowIndex = null;
             // A chart opened before leaves neither its calibration nor its decoded rows.
             m_referencePoints = null;
@@ -238,11 +251,6 @@ namespace BsbKapMaps
                 catch
                 {
                     return false;
-                }
-                finally
-                {
-                    FormMainUI.StatusText(status, null);
-                    FormMainUI.WaitState = false;
                 }
             }
         }
