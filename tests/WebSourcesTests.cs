@@ -16,7 +16,19 @@ namespace TerraIncognita.Tests
 	/// </summary>
 	public class WebSourcesTests
 	{
-		internal static readonly int ProxyPort = ((IPEndPoint)TileProxy.Program.Start(0).LocalEndpoint).Port;
+		internal static readonly int ProxyPort = ((IPEndPoint)TileProxy.Program.Start(0, Certificates()).LocalEndpoint).Port;
+
+		/// <summary>
+		/// The stand-in's https certificates, made and trusted as the README says (once: what is
+		/// there is kept).
+		/// </summary>
+		static string Certificates()
+		{
+			string folder = Path.Combine(Path.GetTempPath(), "ti-certificates");
+			string script = Path.Combine(Path.GetDirectoryName(typeof(WebSourcesTests).Assembly.Location), "certificate.sh");
+			System.Diagnostics.Process.Start("sh", script + " " + folder).WaitForExit();
+			return folder;
+		}
 
 		internal static string UseProxyAndNewCache()
 		{
@@ -67,10 +79,8 @@ namespace TerraIncognita.Tests
 		{
 			UseProxyAndNewCache();
 			GoogleMaps.MapSourceSatellite satellite = new GoogleMaps.MapSourceSatellite();
-			// Without the https start page the source starts from its built-in tile lists.
-			Network.Offline = true;
+			// Online, through the stand-in: its https start page first
 			Assert.True(satellite.Start());
-			Network.Offline = false;
 			for (int i = 0; i < 4; i++)
 				Assert.NotNull(WaitForTile(satellite, 2 + i % 2, 4 + i / 2, 5));
 			Network.Offline = true;
@@ -84,6 +94,20 @@ namespace TerraIncognita.Tests
 			{
 				Network.Offline = false;
 			}
+		}
+
+		[Fact]
+		public void APastedMapsGoogleLinkShowsItsMapThere()
+		{
+			FormMainUI form = App.Form;
+			UseProxyAndNewCache();
+			// Go to ▸ Paste maps.google link, with the link on the clipboard
+			App.Run(() => System.Windows.Forms.Clipboard.SetText("http://maps.google.com/maps?f=q&ll=50.08,14.42&z=12&t=k"));
+			App.Call("mnuGotoGurl_Click", null, EventArgs.Empty);
+			Assert.Equal("Google satellite map", MainClass.Instance.MapSource.Name);
+			EarthPosition centre = App.Run(() => MainClass.Instance.PositionCenter);
+			Assert.Equal(50.08, centre.latitude, 2);
+			Assert.Equal(14.42, centre.longitude, 2);
 		}
 
 		[Fact]

@@ -3,15 +3,20 @@
 // Every GET is answered with a 256x256 PNG tile on which the requested host, path and query are
 // written, so a tile on screen shows the URL its source built. A maps.google directions URL with
 // saddr=lat,lon and daddr=lat,lon gets a page holding the straight line between them as an
-// encoded polyline, and a site's home page ("/") a plain page. CONNECT (https) is refused.
-//   mono stubs/bin/TileProxy.exe PORT
+// encoded polyline, and a site's home page ("/") a plain page. A CONNECT to HOST:443 is answered
+// as HOST would over https when the certificate folder holds HOST.p12 (made by certificate.sh),
+// and refused otherwise.
+//   mono stubs/bin/TileProxy.exe PORT [CERTIFICATE FOLDER]
 using System;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.Globalization;
 using System.IO;
 using System.Net;
+using System.Net.Security;
 using System.Net.Sockets;
+using System.Security.Authentication;
+using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Threading;
 
@@ -22,15 +27,16 @@ namespace TileProxy
 		public static void Main(string[] args)
 		{
 			int port = args.Length > 0 ? int.Parse(args[0]) : 8123;
-			TcpListener listener = Start(port);
+			TcpListener listener = Start(port, args.Length > 1 ? args[1] : null);
 			Console.WriteLine("Tile proxy on 127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port);
 			Thread.Sleep(Timeout.Infinite);
 		}
 
 		/// <summary>
-		/// Starts serving on a thread of its own; port 0 takes a free port.
+		/// Starts serving on a thread of its own; port 0 takes a free port. The certificate folder
+		/// may be null: then https is refused.
 		/// </summary>
-		public static TcpListener Start(int port)
+		public static TcpListener Start(int port, string certificates)
 		{
 			TcpListener listener = new TcpListener(IPAddress.Loopback, port);
 			listener.Start();
@@ -39,7 +45,7 @@ namespace TileProxy
 				while (true)
 				{
 					TcpClient client = listener.AcceptTcpClient();
-					Thread serve = new Thread(delegate() { Serve(client); });
+					Thread serve = new Thread(delegate() { Serve(client, certificates); });
 					serve.IsBackground = true;
 					serve.Start();
 				}
@@ -49,20 +55,31 @@ namespace TileProxy
 			return listener;
 		}
 
-		private static void Serve(TcpClient client)
+		private static void Serve(TcpClient client, string certificates)
 		{
 			using (client)
 			{
-				NetworkStream stream = client.GetStream();
-				string requestLine = ReadLine(stream);
-				while (ReadLine(stream).Length > 0) { }
-				string[] parts = requestLine.Split(' ');
+				Stream stream = client.GetStream();
+				string[] parts = ReadRequest(stream);
+				string host = parts.Length > 1 && parts[0] == "CONNECT" && parts[1].EndsWith(":443") ? parts[1].Substring(0, parts[1].Length - 4) : null;
+				string certificate = host != null && certificates != null ? Path.Combine(certificates, host + ".p12") : null;
+				if (certificate != null && File.Exists(certificate))
+				{
+					// The tunnel's far end is this stand-in, speaking TLS as the host asked for.
+					byte[] established = Encoding.ASCII.GetBytes("HTTP/1.1 200 Connection established\r\n\r\n");
+					stream.Write(established, 0, established.Length);
+					SslStream tls = new SslStream(stream);
+					tls.AuthenticateAsServer(new X509Certificate2(certificate, string.Empty), false, SslProtocols.Tls12, false);
+					stream = tls;
+					parts = ReadRequest(stream);
+				}
 				if (parts.Length < 2 || parts[0] != "GET")
 				{
 					Answer(stream, "405 Method Not Allowed", "text/plain", Encoding.ASCII.GetBytes("only GET"));
 					return;
 				}
-				Uri url = new Uri(parts[1]);
+				// Inside the tunnel the request names only the path.
+				Uri url = new Uri(host != null ? "https://" + host + parts[1] : parts[1]);
 				string query = url.Query.TrimStart('?');
 				if (url.Host.StartsWith("maps.google.") && query.Contains("saddr=") && query.Contains("daddr="))
 					Answer(stream, "200 OK", "text/html", Encoding.ASCII.GetBytes(DirectionsPage(query)));
@@ -71,6 +88,16 @@ namespace TileProxy
 				else
 					Answer(stream, "200 OK", "image/png", Tile(url));
 			}
+		}
+
+		/// <summary>
+		/// The request line's words; the header lines are read past.
+		/// </summary>
+		private static string[] ReadRequest(Stream stream)
+		{
+			string requestLine = ReadLine(stream);
+			while (ReadLine(stream).Length > 0) { }
+			return requestLine.Split(' ');
 		}
 
 		private static string ReadLine(Stream stream)
