@@ -111,6 +111,60 @@ namespace TerraIncognita.Tests
 		}
 
 		[Fact]
+		public void AReceiverUnpluggedDuringATransferIsReachedAgainWhenBack()
+		{
+			// A long track, so the receiver goes while its points come at high speed.
+			double[,] points = new double[20000, 2];
+			for (int i = 0; i < 20000; i++)
+			{
+				points[i, 0] = 50 + i * 1e-5;
+				points[i, 1] = 14;
+			}
+			m_receiver.Tracks.Add(Receiver.Track("LONG", points, new DateTime(2020, 5, 1, 10, 0, 0, DateTimeKind.Utc)));
+			Click("Import Tracks");
+			System.Threading.Thread.Sleep(300);
+			m_receiver.Dispose();
+			using (Receiver back = new Receiver("/dev/ttyUSB7"))
+			{
+				back.Tracks.Add(Receiver.Track("BACK", new double[,] { { 49.5, 15.5 }, { 49.6, 15.6 } }, new DateTime(2020, 5, 2, 10, 0, 0, DateTimeKind.Utc)));
+				Click("Import Tracks");
+				Assert.True(App.WaitFor(() => MainClass.WptTrack.Tracks != null && MainClass.WptTrack.Tracks.Exists(t => t.name == "BACK")));
+				Assert.True(App.WaitFor(() => MenuItem("Turn off").Enabled));
+			}
+		}
+
+		static readonly Type s_protocol = typeof(GarminOldDevice.Device).Assembly.GetType("GarminOldDevice.GarminSerialProtocol");
+
+		[Fact]
+		public void APortThatCouldNotBeOpenedIsTriedAgain()
+		{
+			object garmin = Activator.CreateInstance(s_protocol, "/dev/ttyUSB6");
+			object[] name = { null };
+			Assert.False((bool)s_protocol.GetMethod("PresenceCheck").Invoke(garmin, name));
+			using (new Receiver("/dev/ttyUSB6"))
+				Assert.True((bool)s_protocol.GetMethod("PresenceCheck").Invoke(garmin, name));
+			Assert.Equal(Receiver.ProductName, name[0]);
+		}
+
+		[Fact]
+		public void AWaypointColourComesWithoutItsDisplayFlags()
+		{
+			object garmin = Activator.CreateInstance(s_protocol, "/dev/ttyUSB6");
+			System.Reflection.BindingFlags own = System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic;
+			s_protocol.GetField("WaypointDataProtocol", own).SetValue(garmin, 110);
+			// D110: type, class, colour byte (display flags 0x20 over red 9), attributes ... ident
+			byte[] record = new byte[70];
+			record[2] = 0x29;
+			Encoding.ASCII.GetBytes("RED").CopyTo(record, 62);
+			object[] args = { null, record };
+			Assert.True((bool)s_protocol.GetMethod("DecodeWaypoint", own).Invoke(garmin, args));
+			Assert.Equal(System.Drawing.Color.Red, args[0].GetType().GetField("color").GetValue(args[0]));
+			// the default colour, 0x1F
+			record[2] = 0x1F;
+			Assert.True((bool)s_protocol.GetMethod("DecodeWaypoint", own).Invoke(garmin, args));
+		}
+
+		[Fact]
 		public void ExportedWaypointsAreKeptAndComeBack()
 		{
 			Waypoint sent = new Waypoint(new EarthPosition(48.2, 16.37)) { name = "SENT" + Guid.NewGuid().ToString("N").Substring(0, 4), description = "by test", visible = true };

@@ -169,9 +169,9 @@ namespace GarminOldDevice
 				var points = new List<TrackPoint>();
 				for(int pt = 0; pt < sttracks[i].points.Count; pt++)
 				{
-					// A new list is started only at a segment-start flag. Points before the first
-					// flag go into a list that is never added, so they are dropped.
-					if(sttracks[i].points[pt].new_segment)
+					// A new list is started at a segment-start flag, and at the first point, so
+					// points before the first flag make a segment of their own.
+					if(sttracks[i].points[pt].new_segment || pt == 0)
 					{
 						points = new List<TrackPoint>();
 						segments.Add(points);

@@ -60,6 +60,8 @@ namespace GarminOldDevice
                 finally
                 {
                     isBusy = false;
+                    // A transfer that broke off lets the port go too.
+                    if (m_port != null) CloseP000();
                 }
             }
             if (PrData!=null) name = PrData.descriptions[0];
@@ -83,6 +85,7 @@ namespace GarminOldDevice
             { 
                 isBusy = false; 
                 FormWait.Close(); 
+                if (m_port != null) CloseP000();
             }
             return null;
         }
@@ -101,6 +104,7 @@ namespace GarminOldDevice
             {
                 isBusy = false;
                 FormWait.Close();
+                if (m_port != null) CloseP000();
             }
             return null;
         }
@@ -118,6 +122,7 @@ namespace GarminOldDevice
             {
                 isBusy = false;
                 FormWait.Close();
+                if (m_port != null) CloseP000();
             }
         }
         public void SetTracks(List<stTrack> tracks)
@@ -134,6 +139,7 @@ namespace GarminOldDevice
             {
                 isBusy = false;
                 FormWait.Close();
+                if (m_port != null) CloseP000();
             }
         }
         
@@ -1439,11 +1445,13 @@ namespace GarminOldDevice
         #region Color delegation
         /// <summary>
         /// Maps a device color code to a System.Drawing color by the enum member name. The
-        /// Color.FromName result depends on whether that name matches a known color name.
+        /// Color.FromName result depends on whether that name matches a known color name; a code
+        /// the enum does not name, such as the default 0x1F of types 109 and 110, gives no color.
         /// </summary>
         private Color Byte2Color(Type enumColor, Byte value)
         {
             string name = Enum.GetName(enumColor, value);
+            if (name == null) return Color.Empty;
             Color color = Color.FromName(name);
             return color;
         }
@@ -1482,6 +1490,9 @@ namespace GarminOldDevice
             }
             catch (Exception)
             {
+                // A port that did not open is let go, so the next call tries it again.
+                if (m_port != null) m_port.Dispose();
+                m_port = null;
                 return false;
             }
             return true;
@@ -1489,11 +1500,17 @@ namespace GarminOldDevice
         private void CloseP000()
         {
             // Drops the device back to 9600 baud before closing, so the next OpenP000, which
-            // always uses 9600, can still talk to it.
-            if (isHighSpeed) ChangeBaudrate(9600);
-            m_port.Close();
-            m_port.Dispose();
-            m_port = null;
+            // always uses 9600, can still talk to it. The port is let go even if that fails.
+            try
+            {
+                if (isHighSpeed) ChangeBaudrate(9600);
+            }
+            finally
+            {
+                m_port.Close();
+                m_port.Dispose();
+                m_port = null;
+            }
         }
         private void WriteP000(byte[] data)
         {
@@ -1592,6 +1609,7 @@ namespace GarminOldDevice
                         readLength += len;
                         count=0;
                     }
+                    else count++;   // a port whose other end has gone returns nothing at once
                 }
                 catch (TimeoutException ex) { ex.ToString(); count++; };
             }
@@ -2144,7 +2162,8 @@ namespace GarminOldDevice
                        {
                            D109_Wpt_Type wp109 = ByteArrayToStructure<D109_Wpt_Type>(data, 0);
                            wpt.wpt_class = wp109.wpt_class;
-                           wpt.color = Byte2Color(typeof(WptColor110), wp109.dspl_color);
+                           // The low 5 bits are the colour; the bits above them are display flags.
+                           wpt.color = Byte2Color(typeof(WptColor110), (byte)(wp109.dspl_color & 0x1F));
                            wpt.attr = wp109.attr;
                            wpt.symbol = Enum.GetName(typeof(Symbol),(int)wp109.smbl);
                            wpt.subclass = System.Text.Encoding.ASCII.GetString(wp109.subclass).Trim();
@@ -2163,7 +2182,7 @@ namespace GarminOldDevice
                         {
                             D110_Wpt_Type wp110 = ByteArrayToStructure<D110_Wpt_Type>(data, 0);
                             wpt.wpt_class = wp110.wpt_class;
-                            wpt.color = Byte2Color(typeof(WptColor110), wp110.dspl_color);
+                            wpt.color = Byte2Color(typeof(WptColor110), (byte)(wp110.dspl_color & 0x1F));
                             wpt.attr = wp110.attr;
                             wpt.symbol = Enum.GetName(typeof(Symbol),(int)wp110.smbl);
                             wpt.subclass = System.Text.Encoding.ASCII.GetString(wp110.subclass).Trim();
@@ -2328,7 +2347,7 @@ namespace GarminOldDevice
                         if (Enum.IsDefined(typeof(Symbol103), wpt.symbol.ToLower()))
                             dData.smbl = (byte)(int)Enum.Parse(typeof(Symbol103), wpt.symbol, true);
                         else
-                            dData.smbl = 0x12;
+                            dData.smbl = (byte)Symbol103.dot;
                         
                         dData.dspl = 0;
                         data = StructureToByteArray(dData);
@@ -2404,7 +2423,7 @@ namespace GarminOldDevice
                         if (Enum.IsDefined(typeof(Symbol103), wpt.symbol.ToLower()))
                             dData.smbl = (byte)(int)Enum.Parse(typeof(Symbol103), wpt.symbol, true);
                         else
-                            dData.smbl = 0x12;
+                            dData.smbl = (byte)Symbol103.dot;
                         dData.dspl = 0;
                         dData.dst = floatNotUsed;
                         dData.color = Color2Byte(typeof(WptColor107), wpt.color);
@@ -2479,8 +2498,9 @@ namespace GarminOldDevice
                         D110_Wpt_Type dData = new D110_Wpt_Type();
                         dData.dtyp = 1;
                         dData.wpt_class = 0;
-                        // Keeping only the low 4 bits turns the 0xFF "no match" result into 15.
-                        dData.dspl_color = (byte)(Color2Byte(typeof(WptColor110), wpt.color) & 0x0F);
+                        // Keeping the low 5 bits turns the 0xFF "no match" result into 0x1F, the
+                        // default colour, and keeps Transparent (16).
+                        dData.dspl_color = (byte)(Color2Byte(typeof(WptColor110), wpt.color) & 0x1F);
                         dData.attr = 0x80;
                         if (Enum.IsDefined(typeof(Symbol), wpt.symbol.ToLower()))
                             dData.smbl = (UInt16)(int)Enum.Parse(typeof(Symbol), wpt.symbol, true);

@@ -76,6 +76,8 @@ namespace GarminDevice
 
 		public void Dispose()
 		{
+			if (m_disposed)
+				return;
 			m_disposed = true;
 			unlink(m_link);
 			close(m_slave);
@@ -229,6 +231,9 @@ namespace GarminDevice
 
 		private void Send(byte pid, byte[] data)
 		{
+			// Once unplugged, nothing more goes out (its descriptor may belong to another).
+			if (m_disposed)
+				return;
 			List<byte> frame = new List<byte> { DLE, pid };
 			int sum = pid + data.Length;
 			List<byte> body = new List<byte> { (byte)data.Length };
@@ -254,7 +259,7 @@ namespace GarminDevice
 		private bool SendAndWait(byte pid, byte[] data)
 		{
 			Send(pid, data);
-			for (byte[] answer; (answer = Take(2000)) != null; )
+			for (byte[] answer; !m_disposed && (answer = Take(2000)) != null; )
 			{
 				if (answer[0] == ACK && answer.Length > 1 && answer[1] == pid)
 					return true;
