@@ -43,6 +43,18 @@ namespace TerraIncognita.Tests
 			Assert.Equal(Color.FromArgb(255, 0, 0).ToArgb(), left.GetPixel(10, 10).ToArgb());
 			Bitmap right = WebSourcesTests.WaitForTile(bsb, 1, 0, 0);
 			Assert.Equal(Color.FromArgb(0, 0, 255).ToArgb(), right.GetPixel(10, 10).ToArgb());
+			// Closed with tiles queued: none is read from the closed file or left for the next chart.
+			for (int level = 1; level <= 100; level++)
+				bsb.GetTileBitmap(0, 0, level, delegate { });
+			bsb.GetTileBitmap(1, 0, 0, delegate { });
+			bsb.Finish();
+			Thread.Sleep(200);
+
+			// Another chart, twice as wide, in the same reader: its own calibration and rows.
+			string wide = MapFiles.Kap(MapFiles.NewFolder(), 1024, 300);
+			Assert.True(App.Run(() => bsb.StartWithFile(wide)));
+			Assert.Equal(2, bsb.ReferencePoints.Length);
+			Assert.Equal(Color.FromArgb(255, 0, 0).ToArgb(), WebSourcesTests.WaitForTile(bsb, 1, 0, 0).GetPixel(10, 10).ToArgb());
 			bsb.Finish();
 		}
 

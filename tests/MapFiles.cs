@@ -28,7 +28,7 @@ namespace TerraIncognita.Tests
 		{
 			MemoryStream file = new MemoryStream();
 			byte[] header = Encoding.ASCII.GetBytes(
-				"! test chart\r\n" +
+				"! test chart, then an empty line\r\n\r\n" +
 				"BSB/NA=Test chart,NU=7,RA=" + width + "," + height + ",DU=254\r\n" +
 				"KNP/SC=50000,GD=WGS 84,PR=MERCATOR,PP=50,DX=100.0,DY=100.0\r\n" +
 				"REF/1,0,0,50.5,14.0\r\n" +

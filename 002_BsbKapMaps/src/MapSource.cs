@@ -130,7 +130,8 @@ namespace BsbKapMaps
                     }
                     else
                     {
-                        key = line.Substring(0, 4);
+                        // A line shorter than a tag, an empty one too, is its own key.
+                        key = line.Length < 4 ? line : line.Substring(0, 4);
                     }
 
                     int i;
@@ -235,7 +236,10 @@ namespace BsbKapMaps
                     // The whole row index, 4 bytes per row, must lie inside the file before it is
                     // read.
                     if ((long)indexOffset + 4L * m_bitmapSize.Height > m_fileStream.Length)
+                    {
+                        Finish();
                         return false;
+                    }
                     m_fileStream.Seek(indexOffset, SeekOrigin.Begin);
                     m_rowIndex = new uint[m_bitmapSize.Height];
                     for (int r = 0; r < m_bitmapSize.Height; r++)
@@ -250,6 +254,7 @@ namespace BsbKapMaps
                 }
                 catch
                 {
+                    Finish();
                     return false;
                 }
             }
@@ -320,15 +325,25 @@ namespace BsbKapMaps
 
         public void Finish()
         {
-            if (m_fileStream != null)
+            // Under the lock the background loop holds while it decodes, so no tile is being
+            // read from the file when it closes; the tiles still queued and the decoded rows go
+            // with it.
+            lock (this)
             {
-                m_fileStream.Close();
-                m_fileStream = null;
-            }
-            // With the size emptied, the tile count reported afterwards is zero.
-            m_bitmapSize = System.Drawing.Size.Empty;
+                if (m_fileStream != null)
+                {
+                    m_fileStream.Close();
+                    m_fileStream = null;
+                }
+                // With the size emptied, the tile count reported afterwards is zero.
+                m_bitmapSize = System.Drawing.Size.Empty;
 
-            m_backgroundRunning = false;
+                m_backgroundRunning = false;
+                m_downloadStack = null;
+                foreach (var block in m_bitmapBlocks)
+                    block.Value.Dispose();
+                m_bitmapBlocks.Clear();
+            }
         }
 
         // IMapSource member functions and properties
