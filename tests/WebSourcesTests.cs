@@ -94,6 +94,20 @@ namespace TerraIncognita.Tests
 			{
 				Network.Offline = false;
 			}
+
+			// A street map whose area override did not parse still gets its tiles, from its hosts.
+			GoogleMaps.MapSourceStreet street = new GoogleMaps.MapSourceStreet();
+			Assert.True(street.Start());
+			System.Reflection.FieldInfo overrides = typeof(GoogleMaps.MapSourceSatellite).GetField("m_overrides", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic);
+			overrides.SetValue(null, Array.CreateInstance(overrides.FieldType.GetElementType(), 1));
+			try
+			{
+				Assert.NotNull(WaitForTile(street, 2, 4, 5));
+			}
+			finally
+			{
+				overrides.SetValue(null, null);
+			}
 		}
 
 		[Fact]
@@ -117,7 +131,7 @@ namespace TerraIncognita.Tests
 			Directory.CreateDirectory(Path.Combine(dir, "UserDefined"));
 			File.WriteAllText(Path.Combine(dir, "UserDefined", "mine.xml"), @"<group name=""My maps"">
  <layer><name>Roads</name><tile width=""256"" height=""256""/>
-  <zoomlevels><level id=""1"">1</level><level id=""2"">2</level></zoomlevels>
+  <zoomlevels><level id=""1"">1</level><level id=""2"" left=""1"" right=""4"">2</level></zoomlevels>
   <calibration><tiles level=""1"" horizontal=""2"" vertical=""2""/><tiles level=""2"" horizontal=""4"" vertical=""4""/></calibration>
   <url>http://tiles.example.org/%level/%x/%y.png</url></layer>
  <layer base=""Roads""><name>Labels</name><tile width=""256"" height=""256""/>
@@ -131,6 +145,14 @@ namespace TerraIncognita.Tests
 			Assert.NotNull(roads);
 			Assert.Equal(new[] { "Roads" }, labels.IsLayerOnMaps);
 			Assert.Equal(2, roads.LevelNames.Length);
+			// Round the globe at level 1; level 2 is cropped in width only, so it is no whole globe.
+			int width, height;
+			bool fullGlobe;
+			roads.GetProjectionTilesCount(out width, out height, out fullGlobe);
+			Assert.True(fullGlobe);
+			roads.CurrentLevel = 1;
+			roads.GetProjectionTilesCount(out width, out height, out fullGlobe);
+			Assert.False(fullGlobe);
 
 			UseProxyAndNewCache();
 			roads.CurrentLevel = 1;

@@ -133,11 +133,16 @@ namespace GMapsApiMaps
             return level + "/" + (x / 100).ToString() + "/" + level + "_" + x + "_" + y;
          }
       }
+      // One generator for all tile URLs: a new one per call, seeded from the clock, would pick
+      // the same host for calls close together.
+      static readonly Random rnd = new Random();
       protected string GetTileUrl(string code)
       {
-         Random rnd = new Random();
+         int host;
+         lock (rnd)
+            host = rnd.Next(2, 8);
          // Next(2, 8) picks host s2 to s7.
-         string sub = "http://s" + rnd.Next(2, 8) + ".bergfex.at";
+         string sub = "http://s" + host + ".bergfex.at";
          string url = sub + "/images/amap/" + code + ".png";
          return url;
       }

@@ -345,9 +345,9 @@ namespace GMapsApiMaps
 			width = m_tilesCount[m_currentLevel].Width;
 			height = m_tilesCount[m_currentLevel].Height;
 			// The map counts as a full globe only when it spans 360 degrees of longitude and the
-			// level has no crop in width or height.
+			// level has no crop, in width nor in height.
 			fullGlobe = (m_rightbottom.longitude - m_lefttop.longitude >= 360)
-				&& (m_tilesCrop[m_currentLevel].Width == 0 || m_tilesCrop[m_currentLevel].Height == 0);
+				&& (m_tilesCrop[m_currentLevel].Width == 0 && m_tilesCrop[m_currentLevel].Height == 0);
 		}
 
 		/// <summary>

@@ -161,7 +161,7 @@ namespace JnxMaps
 					m_levels[levelIdx].tiles[tileIx] = tileImage;
 
 					//calculate the resolution
-					sumResolutions[tileIx] = ((boundBox.longitudeRight - boundBox.longitudeLeft) / tileImage.width + (boundBox.longitudeRight - boundBox.longitudeLeft) / tileImage.height) / 2;
+					sumResolutions[tileIx] = ((boundBox.longitudeRight - boundBox.longitudeLeft) / tileImage.width + (boundBox.latitudeTop - boundBox.latitudeBottom) / tileImage.height) / 2;
 
 					if (minX>tileImage.x) minX = tileImage.x;
 					if (minY>tileImage.y) minY = tileImage.y;
@@ -214,7 +214,11 @@ namespace JnxMaps
 			b[1] = 0xd8;
 			jnxStream.Read(b, 2, t.byteSize);
 			System.IO.MemoryStream s = new System.IO.MemoryStream(b);
-			Bitmap res = new Bitmap(s);
+			// A bitmap read from a stream needs the stream as long as it lives, so a copy that
+			// does not is returned.
+			Bitmap res;
+			using (Bitmap decoded = new Bitmap(s))
+				res = new Bitmap(decoded);
 			s.Close();
 			return res;
 		}
@@ -266,7 +270,9 @@ namespace JnxMaps
 
 		public void Close()
 		{
-			jnxStream.Close();
+			// A file that could not be opened has no stream.
+			if (jnxStream != null)
+				jnxStream.Close();
 		}
 
 		/// <summary>

@@ -195,6 +195,8 @@ namespace JnxMaps
 			}
 			catch
 			{
+				// A file that cannot be read is closed again.
+				Finish();
 				return false;
 			}
 			finally

@@ -185,23 +185,29 @@ namespace OziExplorerMaps
 		//*******************************************************************************
 		public void Finish()
 		{
-			// free images
-			if (m_bitmapBlocks != null)
+			// Under the lock the background loop holds while it serves a tile, so no block is in
+			// use when it goes; the tiles still queued go with them.
+			lock (this)
 			{
-				for (int y = 0; y < m_bitmapBlocks.GetLength(0); y++)
+				// free images
+				if (m_bitmapBlocks != null)
 				{
-					for (int x = 0; x < m_bitmapBlocks.GetLength(1); x++)
+					for (int y = 0; y < m_bitmapBlocks.GetLength(0); y++)
 					{
-						m_bitmapBlocks[y, x].Dispose();
+						for (int x = 0; x < m_bitmapBlocks.GetLength(1); x++)
+						{
+							m_bitmapBlocks[y, x].Dispose();
+						}
 					}
+					m_bitmapBlocks = null;
 				}
-				m_bitmapBlocks = null;
-			}
 
-			// reset back global map size
-			m_tileSize = new TerraIncognita.Size(0, 0);
-			// Clearing this flag ends the background loop after its current pass.
-			m_backgroundRunning = false;
+				// reset back global map size
+				m_tileSize = new TerraIncognita.Size(0, 0);
+				// Clearing this flag ends the background loop after its current pass.
+				m_backgroundRunning = false;
+				m_downloadStack = null;
+			}
 		}
 		//*******************************************************************************
 		public string MapProjection
@@ -402,7 +408,9 @@ namespace OziExplorerMaps
 				m_blockMultiplier *= MaxZoomDivider;
 				int xBlocks = (backImage.Width + (m_tileSize.Width * m_blockMultiplier) - 1) / (m_tileSize.Width * m_blockMultiplier);
 				int yBlocks = (backImage.Height + (m_tileSize.Height * m_blockMultiplier) - 1) / (m_tileSize.Height * m_blockMultiplier);
-				m_bitmapBlocks = new Bitmap[yBlocks, xBlocks];
+				// The blocks are built aside and handed over whole, so Finish never meets a half
+				// built set.
+				Bitmap[,] bitmapBlocks = new Bitmap[yBlocks, xBlocks];
 				for (int y = 0; y < yBlocks; y++)
 				{
 					for (int x = 0; x < xBlocks; x++)
@@ -428,8 +436,17 @@ namespace OziExplorerMaps
 						}
 						gBlock.Dispose();
 
-						m_bitmapBlocks[y, x] = block;
+						bitmapBlocks[y, x] = block;
 					}
+				}
+				lock (this)
+				{
+					// A map closed meanwhile does not get them.
+					if (m_backgroundRunning)
+						m_bitmapBlocks = bitmapBlocks;
+					else
+						foreach (Bitmap block in bitmapBlocks)
+							block.Dispose();
 				}
 			}
 

@@ -78,6 +78,7 @@ namespace OziExplorerMaps
 				m_ogf2 = new Ogf2Lib();
 				if (!m_ogf2.OpenFile(m_bitmapFile))
 				{
+					Finish();
 					return false;
 				}
 
@@ -89,6 +90,9 @@ namespace OziExplorerMaps
 			}
 			catch
 			{
+				// The reader is let go, since a map that failed to start gets no Finish.
+				if (m_ogf2 != null)
+					Finish();
 				return false;
 			}
 			finally

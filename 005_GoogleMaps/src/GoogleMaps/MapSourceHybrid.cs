@@ -83,8 +83,8 @@ namespace GoogleMaps
             byte[] dndWebPictureSat = null;
             byte[] dndWebPicture = null;
             stTileDownloadHybrid itemHybrid = (stTileDownloadHybrid)item;
-            // Only the missing layers are downloaded; if either download fails, nothing is saved
-            // and no callback is made.
+            // Only the missing layers are downloaded; if either download fails, nothing is saved,
+            // no callback is made and a satellite image already downloaded is let go.
             if (!CachedFiles.IsCachedFile(itemHybrid.cacheFilenameSat))
             {
                 imgSat = DownloadImage(itemHybrid.downloadUrlSat, out dndWebPictureSat);
@@ -95,7 +95,11 @@ namespace GoogleMaps
             {
                 img = DownloadImage(itemHybrid.downloadUrl, out dndWebPicture);
                 if (img == null)
+                {
+                    if (imgSat != null)
+                        imgSat.Dispose();
                     return;
+                }
             }
             lock (this)
             {

@@ -393,7 +393,9 @@ namespace GoogleMaps
                         for (; startCount < startBracket.Length; startCount++)
                             if (startBracket[startCount] == sourceText[firstBracket])
                                 break;
-                        string bracketString = GetBracketBlock(sourceText, startBracket[startCount], finishBracket[startCount]);
+                        // The block is the one that opens at firstBracket, not an earlier one of
+                        // the same kind.
+                        string bracketString = GetBracketBlock(sourceText.Substring(firstBracket), startBracket[startCount], finishBracket[startCount]);
                         // The "+ 2" accounts for the two bracket characters that the returned
                         // block leaves out.
                         searchFrom = firstBracket + bracketString.Length + 2;
@@ -507,10 +509,10 @@ namespace GoogleMaps
             if (m_overrides != null)                                                    // processing
             {
                 for (int i = 0; i < m_overrides.Length; i++)
-                    if (m_overrides[i].mapType == mapTypeId)
+                    // A block that failed to parse has no tiles and is passed over.
+                    if (m_overrides[i].mapType == mapTypeId && m_overrides[i].tiles != null)
                     {
-                        // A max zoom of 0 is treated as no upper limit.
-                        if ((m_overrides[i].minZoom <= level) && ((m_overrides[i].maxZoom >= level) || (m_overrides[i].maxZoom==0)))
+                        if ((m_overrides[i].minZoom <= level) && (m_overrides[i].maxZoom >= level))
                         {
                             // The tiles array has slots only from minZoom to maxZoom; other levels
                             // are null.

@@ -42,6 +42,7 @@ namespace TerraIncognita
             newForm.cookies = cookies;            //copy link, no need for clone
             newForm.ShowDialog(FormMainUI.Win32Window);
             isGoodCaptcha = newForm.isGoodCaptcha();
+            newForm.Dispose();
         }
 
         public bool checkCaptcha()
