@@ -24,6 +24,18 @@ namespace TerraIncognita.Tests
 			System.Drawing.PointF cross = Math.Intersect2Abscissa(new Point(0, 0), new Point(10, 10), new Point(0, 10), new Point(10, 0));
 			Assert.Equal(5f, cross.X, 3);
 			Assert.Equal(5f, cross.Y, 3);
+			// Overlapping on one line, touching allowed, the first segment given from its far end
+			System.Drawing.PointF overlap = Math.Intersect2Abscissa(new Point(10, 0), new Point(0, 0), new Point(2, 0), new Point(5, 0), true, 0f);
+			Assert.Equal(2f, overlap.X);
+		}
+
+		[Fact]
+		public void PointsInsertedAtTheStartOfAnOpenLineComeFirst()
+		{
+			Points line = new Points(new[] { new Point(1, 1), new Point(2, 2) }, false);
+			line.InsertAt(0, new Points(new[] { new Point(0, 0) }, false));
+			Point[] points = line;
+			Assert.Equal(new double[] { 0, 1, 2 }, new[] { points[0].X, points[1].X, points[2].X });
 		}
 
 		[Fact]

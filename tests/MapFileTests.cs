@@ -95,6 +95,46 @@ namespace TerraIncognita.Tests
 			ogf2.Finish();
 		}
 
+		static stReferencePoint Reference(int x, int y, double latitude, double longitude)
+		{
+			return new stReferencePoint { x = x, y = y, latitude = latitude, longitude = longitude };
+		}
+
+		[Fact]
+		public void ProjectionsFitReferencesOfEveryKind()
+		{
+			// References only shifted against the mapping: no rotation.
+			PlateCarreeProjection plate = new PlateCarreeProjection();
+			plate.SetImageSize(1000, 1000);
+			plate.SetReferences(new[] { Reference(0, 0, 50, 14), Reference(1000, 1000, 49, 15) });
+			RotatedProjection rotated = new RotatedProjection(plate);
+			rotated.SetImageSize(1000, 1000);
+			rotated.CaclulateRotationAngle(new[] { Reference(10, 5, 50, 14), Reference(1010, 1005, 49, 15) });
+			Assert.Equal(0, rotated.Angle);
+
+			// A UTM map over two zones: a pixel in the easternmost one comes back to its place.
+			// (1 km a pixel, each zone's points placed by their own zone's eastings)
+			UTMProjection utm = new UTMProjection(MapDatumUtils.GetEllipsoid("WGS 84"));
+			utm.SetImageSize(9000, 300);
+			Assert.True(utm.SetReferences(new[] { Reference(2915, 0, -40, 170), Reference(2959, 222, -42, 170.5), Reference(8100, 0, -40, 177), Reference(8141, 222, -42, 177.5) }));
+			double longitude, latitude;
+			utm.Pixel2Earth(8141, 222, out longitude, out latitude);
+			Assert.Equal(177.5, longitude, 1);
+			Assert.Equal(-42, latitude, 1);
+
+			// A table of ellipsoids without WGS 84 still gives it for a name it does not hold.
+			MapDatumUtils.stMapDatum[] ellipsoids = MapDatumUtils.ReferenceEllipsoids;
+			MapDatumUtils.ReferenceEllipsoids = new[] { new MapDatumUtils.stMapDatum("Bessel 1841", 6377397.155, 299.1528128) };
+			try
+			{
+				Assert.Equal(6378137.0, MapDatumUtils.GetEllipsoid("Unknown").earthSemiMajorAxis);
+			}
+			finally
+			{
+				MapDatumUtils.ReferenceEllipsoids = ellipsoids;
+			}
+		}
+
 		[Fact]
 		public void TheCommonDividersGiveATileThatCutsTheImageEvenly()
 		{

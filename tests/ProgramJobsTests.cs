@@ -27,7 +27,7 @@ namespace TerraIncognita.Tests
 			App.Call(handler, null, EventArgs.Empty);
 		}
 
-		static T Control<T>(Form form, string name) where T : Control
+		static T Control<T>(Control form, string name) where T : Control
 		{
 			return (T)form.Controls.Find(name, true).Single();
 		}
@@ -49,6 +49,11 @@ namespace TerraIncognita.Tests
 		{
 			App.RunAnswering("FormPosition", delegate(Form dlg)
 			{
+				// Half a degree west typed as a number, then its minutes changed: it stays west.
+				Control longitude = dlg.Controls.Find("CtlPosLongitude", true).Single();
+				Control<TextBox>(longitude, "TbDeg1").Text = "-0.5";
+				Control<TextBox>(longitude, "TbMin2").Text = "15";
+				Assert.Equal(-0.25, ((ControlDegreesMinutesSeconds)longitude).Value, 6);
 				((FormPosition)dlg).Latitude = 50.3;
 				((FormPosition)dlg).Longitude = 14.6;
 				dlg.DialogResult = DialogResult.OK;
@@ -79,6 +84,17 @@ namespace TerraIncognita.Tests
 				MainClass.Instance.PositionFormatString = format;
 			}
 			AssertCentre(50.2, 14.7);
+
+			// Southern Norway lies in zone 32V, whose central meridian is 9E as in every zone 32.
+			UTM utm = new UTM(MapDatumUtils.GetMapDatum("WGS 84"));
+			utm.LatLon2UTM(10, 60, out zone, out easting, out northing);
+			Assert.Equal("32V", zone);
+			Assert.Equal(555776, easting, 0);
+			Assert.Equal(6651833, northing, 0);
+			double longitude, latitude;
+			utm.UTM2LatLon("32V", 555776.27, 6651832.74, out longitude, out latitude);
+			Assert.Equal(10, longitude, 5);
+			Assert.Equal(60, latitude, 5);
 		}
 
 		[Fact]
@@ -113,6 +129,18 @@ namespace TerraIncognita.Tests
 			// 2 km east and 1 km south at 50.25N
 			Assert.Equal(2000 / (111320 * Math.Cos(50.25 * Math.PI / 180)), area.Width, 3);
 			Assert.Equal(-1000 / 111200.0, area.Height, 3);
+
+			// South of the equator the entered size is kept as well.
+			App.RunAnswering("FormManualSelection", delegate(Form dlg)
+			{
+				((FormManualSelection)dlg).LatLon = new EarthPosition(-50.25, 14.5);
+				Control<NumericUpDown>(dlg, "NumWidth").Value = 20000;
+				Control<NumericUpDown>(dlg, "NumHeight").Value = 10000;
+				Control<ComboBox>(dlg, "CbAlignment").SelectedIndex = (int)FormManualSelection.enRectangleAlign.TopLeft;
+				dlg.DialogResult = DialogResult.OK;
+			}, () => Menu("MnuSelectionEnterValues_Click"));
+			area = App.Run(() => MainClass.Selection.GetSelectedAreaBoundaryLL());
+			Assert.InRange(new EarthPosition(area.Y, area.X).DistanceTo(new EarthPosition(area.Y + area.Height, area.X)), 9995, 10005);
 		}
 
 		[Fact]
@@ -130,8 +158,33 @@ namespace TerraIncognita.Tests
 			MainClass.Instance.Settings = new Dictionary<string, object> { { "Proxy_username", "" } };
 			App.Call("LoadPluginSettings");
 			Assert.Equal("walker", Network.proxyUserName);
+
+			// A plug-in's setting held as a double is written and read back as a double.
+			List<ISettings> parts = App.Field<List<ISettings>>("m_settingsPlugins");
+			Scale scale = new Scale();
+			App.Run(() => parts.Add(scale));
+			try
+			{
+				scale.Settings = new Dictionary<string, object> { { "Factor", 2.25 } };
+				App.Call("SavePluginSettings", true);
+				scale.Settings = new Dictionary<string, object> { { "Factor", 1.5 } };
+				App.Call("LoadPluginSettings");
+				Assert.Equal(2.25, scale.Settings["Factor"]);
+			}
+			finally
+			{
+				App.Run(() => parts.Remove(scale));
+			}
 			MainClass.Instance.Settings = new Dictionary<string, object> { { "Proxy_username", "" } };
 			File.Delete(file);
+		}
+
+		class Scale : MyPluginSettings
+		{
+			public override Dictionary<string, object> GetDefaultSettings()
+			{
+				return new Dictionary<string, object> { { "Factor", 1.5 } };
+			}
 		}
 
 		[Fact]
@@ -152,6 +205,28 @@ namespace TerraIncognita.Tests
 			Menu("MnuWaypoints_Click");
 			Assert.True(App.Run(() => Control<ListBox>(MainClass.WptTrack.m_formWaypoints, "m_listbox").Items.Contains(added)));
 			Menu("MnuWaypoints_Click");
+		}
+
+		[Fact]
+		public void ClosingWithUnsavedWaypointsCanBeCancelled()
+		{
+			Waypoint changed = new Waypoint(new EarthPosition(50.2, 14.2)) { name = "unsaved", visible = true };
+			FormMainUI.LoadWaypoints(new List<Waypoint> { changed });
+			changed.modified = true;
+			IMapSourcePlugin chart = MainClass.Instance.MapSource;
+			// File ▸ Exit, and Cancel in the question that follows
+			App.RunAnswering("MessageBoxForm", delegate(Form box) { box.DialogResult = DialogResult.Cancel; }, () => App.Form.Close());
+			try
+			{
+				Assert.True(App.Run(() => App.Form.Visible));
+				// The chart is still open: its tiles still come.
+				Assert.NotNull(WebSourcesTests.WaitForTile(chart, 0, 0, 0));
+				Assert.False(SaveMapBackground.AbortAllJobs);
+			}
+			finally
+			{
+				MainClass.WptTrack.Waypoints.Remove(changed);
+			}
 		}
 
 		[Fact]
@@ -186,7 +261,54 @@ namespace TerraIncognita.Tests
 			Menu("MnuSelectionPaste_Click");
 			Assert.Equal(area, App.Run(() => MainClass.Selection.SelectionArea2String()));
 			App.Run(() => MainClass.Selection.AddSelectionHistory());
-			Assert.Contains(area, File.ReadAllText(Path.Combine(App.DataHome, "TerraIncognita", "selectionareas.txt")));
+			string history = Path.Combine(App.DataHome, "TerraIncognita", "selectionareas.txt");
+			Assert.Contains(area, File.ReadAllText(history));
+
+			// A new rectangle dragged on the map: the selection it replaces goes to the history,
+			// not a rectangle shown while dragging.
+			App.Run(() => MainClass.Selection.SetSelectionRectangle(14.25, 50.35, 14.35, 50.25));
+			string replaced = App.Run(() => MainClass.Selection.SelectionArea2String());
+			Mapping mapping = (Mapping)MainClassField("m_mapping");
+			Mapping.stPixelPosition from = mapping.Earth2Pixel(14.6, 50.45), over = mapping.Earth2Pixel(14.7, 50.3), to = mapping.Earth2Pixel(14.8, 50.2);
+			MethodInfo drag = typeof(SelectedArea).GetMethod("m_mapControl_SelectionDragDrop", BindingFlags.Instance | BindingFlags.NonPublic);
+			App.Run(delegate()
+			{
+				drag.Invoke(MainClass.Selection, new object[] { new System.Drawing.Point(from.x, from.y), new System.Drawing.Point(over.x, over.y), MouseButtons.Left, true });
+				drag.Invoke(MainClass.Selection, new object[] { new System.Drawing.Point(from.x, from.y), new System.Drawing.Point(to.x, to.y), MouseButtons.Left, true });
+				drag.Invoke(MainClass.Selection, new object[] { new System.Drawing.Point(from.x, from.y), new System.Drawing.Point(to.x, to.y), MouseButtons.Left, false });
+			});
+			Assert.Contains(replaced, File.ReadAllText(history));
+			Assert.Equal(14.8, App.Run(() => MainClass.Selection.GetSelectedAreaBoundaryLL()).Right, 2);
+		}
+
+		[Fact]
+		public void ASelectionWithFewerCornersIsDrawnAfterAnEdgeWasPointedAt()
+		{
+			AreaSelectionControl map = App.Field<ButtonsControl>("showMapControl1");
+			Mapping mapping = (Mapping)MainClassField("m_mapping");
+			App.Run(delegate()
+			{
+				MainClass.Selection.SelectionMode = SelectedArea.enSelectionMode.polygon;
+				try
+				{
+					MainClass.Selection.SelectionArea = new[] { new EarthPosition(50.4, 14.2), new EarthPosition(50.4, 14.4),
+						new EarthPosition(50.3, 14.5), new EarthPosition(50.2, 14.4), new EarthPosition(50.2, 14.2) };
+					// The mouse over the last edge, from the fifth corner back to the first
+					Mapping.stPixelPosition a = mapping.Earth2Pixel(14.2, 50.2), b = mapping.Earth2Pixel(14.2, 50.4);
+					typeof(AreaSelectionControl).GetMethod("OnMouseMove", BindingFlags.Instance | BindingFlags.NonPublic, null, new[] { typeof(System.Drawing.Point), typeof(MouseButtons) }, null)
+						.Invoke(map, new object[] { new System.Drawing.Point((a.x + b.x) / 2, (a.y + b.y) / 2), MouseButtons.None });
+					Assert.Equal(4, map.overLine);
+					MainClass.Selection.SetSelectionRectangle(14.2, 50.4, 14.4, 50.2);
+					using (System.Drawing.Bitmap bmp = new System.Drawing.Bitmap(map.Width, map.Height))
+					using (System.Drawing.Graphics g = System.Drawing.Graphics.FromImage(bmp))
+						typeof(AreaSelectionControl).GetMethod("OnPaint", BindingFlags.Instance | BindingFlags.NonPublic)
+							.Invoke(map, new object[] { new PaintEventArgs(g, new System.Drawing.Rectangle(0, 0, map.Width, map.Height)) });
+				}
+				finally
+				{
+					MainClass.Selection.SelectionMode = SelectedArea.enSelectionMode.none;
+				}
+			});
 		}
 
 		[Fact]

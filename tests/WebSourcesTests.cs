@@ -75,6 +75,87 @@ namespace TerraIncognita.Tests
 		}
 
 		[Fact]
+		public void ADownloadThatBreaksOffIsTriedAgainAndAFormIsPosted()
+		{
+			FormMainUI form = App.Form;
+			UseProxyAndNewCache();
+			// A server of the test's own on this machine, which the proxy setting leaves out
+			TcpListener server = new TcpListener(IPAddress.Loopback, 0);
+			server.Start();
+			string site = "http://127.0.0.1:" + ((IPEndPoint)server.LocalEndpoint).Port + "/";
+			int requests = 0;
+			string posted = null;
+			new Thread(delegate()
+			{
+				while (true)
+				{
+					TcpClient call;
+					try { call = server.AcceptTcpClient(); } catch (Exception) { return; }
+					using (NetworkStream stream = call.GetStream())
+					{
+						StreamReader reader = new StreamReader(stream, System.Text.Encoding.ASCII);
+						string request = reader.ReadLine(), header;
+						int length = 0;
+						while (!string.IsNullOrEmpty(header = reader.ReadLine()))
+							if (header.StartsWith("Content-Length:"))
+								length = int.Parse(header.Substring(15).Trim());
+						byte[] answer = { 1, 2, 3 };
+						string type = "image/png";
+						if (request.StartsWith("POST"))
+						{
+							char[] body = new char[length];
+							reader.ReadBlock(body, 0, length);
+							posted = new string(body);
+							answer = System.Text.Encoding.ASCII.GetBytes("thanks");
+							type = "text/html";
+						}
+						// The first try breaks off without an answer.
+						else if (++requests == 1)
+							continue;
+						byte[] head = System.Text.Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Type: " + type + "\r\nContent-Length: " + answer.Length + "\r\nConnection: close\r\n\r\n");
+						stream.Write(head, 0, head.Length);
+						stream.Write(answer, 0, answer.Length);
+					}
+				}
+			}) { IsBackground = true }.Start();
+			try
+			{
+				Assert.Equal(new byte[] { 1, 2, 3 }, Network.Download(site + "tile.png"));
+				Assert.Equal(2, requests);
+				string reply = null;
+				App.RunAnswering("MessageBoxForm", delegate(System.Windows.Forms.Form box) { box.DialogResult = System.Windows.Forms.DialogResult.Cancel; },
+					() => reply = Network.UploadPostHtml(site + "form", "name=value", null));
+				Assert.Equal("thanks", reply);
+				Assert.Equal("name=value", posted);
+			}
+			finally
+			{
+				server.Stop();
+			}
+		}
+
+		[Fact]
+		public void ACacheFolderOfMoreThanTenThousandTilesIsSplitThoughATileIsGone()
+		{
+			FormMainUI form = App.Form;
+			string folder = Path.Combine(UseProxyAndNewCache(), "big");
+			Directory.CreateDirectory(folder);
+			string[] files = new string[10001];
+			for (int i = 0; i < files.Length; i++)
+			{
+				files[i] = Path.Combine(folder, i + ".png");
+				File.WriteAllBytes(files[i], new byte[1]);
+			}
+			// One of them is taken away after the folder was listed.
+			File.Delete(files[5000]);
+			Type move = typeof(CachedFiles).GetNestedType("Move10kFiles", System.Reflection.BindingFlags.NonPublic);
+			object mover = Activator.CreateInstance(move, new object[] { files });
+			move.GetMethod("Start", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).Invoke(mover, null);
+			Assert.Equal(9999, Directory.GetFiles(Path.Combine(folder, "00000001")).Length);
+			Assert.False((bool)move.GetField("IsWorking").GetValue(null));
+		}
+
+		[Fact]
 		public void AMissingTileIsBuiltFromTheFourCachedTilesOfTheNextLevel()
 		{
 			UseProxyAndNewCache();

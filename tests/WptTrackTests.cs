@@ -45,6 +45,12 @@ namespace TerraIncognita.Tests
 			Assert.Equal(read.m_waypoints.Count, again.m_waypoints.Count);
 			Assert.True(read.m_waypoints[0] == again.m_waypoints[0]);
 			Assert.Equal(read.m_tracks[0].segments[0].points[2].timestamp, again.m_tracks[0].segments[0].points[2].timestamp);
+
+			// Times with a fraction of a second, as many recording apps write them
+			string other = TempFile("c.gpx", @"<?xml version=""1.0""?><gpx version=""1.1"" creator=""app"" xmlns=""http://www.topografix.com/GPX/1/1"">
+ <trk><name>T2</name><trkseg><trkpt lat=""50"" lon=""14""><time>2020-05-01T10:00:00.250Z</time></trkpt></trkseg></trk></gpx>");
+			wptTrack.LoadWaypointsTracks(new[] { other }, out read);
+			Assert.Equal(new DateTime(2020, 5, 1, 10, 0, 0, 250, DateTimeKind.Utc), read.m_tracks[0].segments[0].points[0].timestamp.ToUniversalTime());
 		}
 	}
 }

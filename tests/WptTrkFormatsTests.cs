@@ -70,6 +70,28 @@ namespace TerraIncognita.Tests
 			Assert.Equal(14.4333, flight.segments[0].points[1].longitude, 4);
 			Assert.Equal(210, flight.segments[0].points[1].elevation);
 			Assert.Equal("TAKEOFF", read.m_waypoints.Single().name);
+
+			// The newer date record, with a label and the flight's number
+			read = Load(WptTrackTests.TempFile("flight2.igc", "HFDTEDATE:010520,01\r\n" +
+				"B1000005005000N01425000EA0020000250\r\nB1001005006000N01426000EA0021000260\r\n"));
+			Assert.Equal(new DateTime(2020, 5, 1, 10, 1, 0, DateTimeKind.Utc), read.m_tracks.Single().segments[0].points[1].timestamp.ToUniversalTime());
+		}
+
+		[Fact]
+		public void AKmzWhoseSizesFollowItsDataIsRead()
+		{
+			byte[] doc = System.Text.Encoding.UTF8.GetBytes("<?xml version=\"1.0\"?><kml xmlns=\"http://www.opengis.net/kml/2.2\"><Document>" +
+				"<Placemark><name>Peak</name><Point><coordinates>14.5,50.1,300</coordinates></Point></Placemark></Document></kml>");
+			string kmz = Path.Combine(Path.GetDirectoryName(WptTrackTests.TempFile("x", "")), "streamed.kmz");
+			// Zipped through a stream that cannot seek back (a hash passing the bytes on), as a
+			// zip written on the fly is: each entry's sizes come after its data.
+			using (ICSharpCode.SharpZipLib.Zip.ZipOutputStream zip = new ICSharpCode.SharpZipLib.Zip.ZipOutputStream(
+				new System.Security.Cryptography.CryptoStream(File.Create(kmz), System.Security.Cryptography.MD5.Create(), System.Security.Cryptography.CryptoStreamMode.Write)))
+			{
+				zip.PutNextEntry(new ICSharpCode.SharpZipLib.Zip.ZipEntry("doc.kml"));
+				zip.Write(doc, 0, doc.Length);
+			}
+			Assert.Equal("Peak", Load(kmz).m_waypoints.Single().name);
 		}
 
 		static string Nmea(string sentence)

@@ -99,7 +99,8 @@ namespace TerraIncognita
 					r.Offset(track[i]);
 					e.Graphics.DrawRectangle(m_overPoint == i ? Pens.Yellow : Pens.Red, r); 
 				}
-				if(m_overLine != -1)
+				// An edge pointed at before a selection with fewer corners came is not drawn.
+				if(m_overLine != -1 && m_overLine < track.Length)
 				{
 					// Edge i runs from corner i to corner i+1, with the last edge wrapping back to
 					// corner 0.

@@ -62,8 +62,10 @@ namespace TerraIncognita
                 return null;
             try
             {
-                // A decoded image that is not a Bitmap gives null.
-                return Image.FromStream(file) as Bitmap;// read complete file
+                // A decoded image that is not a Bitmap gives null. An image read from a stream
+                // needs the stream as long as it lives, so a copy that does not is returned.
+                using (Image image = Image.FromStream(file))
+                    return image is Bitmap ? new Bitmap(image) : null;
             }
             catch (Exception) { }
             finally
@@ -295,7 +297,14 @@ namespace TerraIncognita
                 {
                     string newFilePath = Path.GetFileName(m_files[i]);
                     newFilePath = Path.Combine(newPath, newFilePath);
-                    File.Move(m_files[i], newFilePath);
+                    // A file gone meanwhile, or still open, stays where it is.
+                    try
+                    {
+                        File.Move(m_files[i], newFilePath);
+                    }
+                    catch (IOException)
+                    {
+                    }
                     if (Break) break;
                 }
                 FormMainUI.StatusText(msgID);

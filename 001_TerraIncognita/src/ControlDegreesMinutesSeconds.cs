@@ -61,13 +61,13 @@ namespace TerraIncognita {
 		/// double value
 		/// </summary>
 		public double Value {
-			// Reads only the decimal box. Text that does not parse gives 0, and the sign comes
-			// from the radio buttons.
+			// Reads only the decimal box. Text that does not parse gives 0; the negative option,
+			// or a minus typed in the box, makes it negative.
 			get {
 				double value;
 				double.TryParse(this.TbDeg1.Text, out value);
 				if (this.RbNegative.Checked) {
-					value = -value;
+					value = -Math.Abs(value);
 				}
 
 				return value;
@@ -149,13 +149,14 @@ namespace TerraIncognita {
 			}
 
 			// The cast truncates toward zero and Math.Abs keeps minutes positive, so -12.5 gives
-			// -12 and 30.000.
+			// -12 and 30.000, and -0.5 gives -0 and 30.000.
 			var deg = (int) value;
+			var degText = value < 0 && deg == 0 ? "-0" : deg.ToString();
 			if (this.TbDeg2 != skip) {
-				this.TbDeg2.Text = deg.ToString();
+				this.TbDeg2.Text = degText;
 			}
 			if (this.TbDeg3 != skip) {
-				this.TbDeg3.Text = deg.ToString();
+				this.TbDeg3.Text = degText;
 			}
 
 			var min = Math.Abs(value - deg) * 60;
@@ -242,8 +243,9 @@ namespace TerraIncognita {
 					min = 59.999;
 				}
 
-				// The fraction must move away from zero, so -12 with 30 gives -12.5, not -11.5.
-				if (deg < 0) {
+				// The fraction must move away from zero, so -12 with 30 gives -12.5, not -11.5, and
+				// -0 with 30 gives -0.5.
+				if (deg < 0 || this.TbDeg2.Text.Trim().StartsWith("-")) {
 					min = -min;
 				}
 
@@ -307,7 +309,7 @@ namespace TerraIncognita {
 					sec = 59.999;
 				}
 
-				if (deg < 0) {
+				if (deg < 0 || this.TbDeg3.Text.Trim().StartsWith("-")) {
 					min = -min;
 					sec = -sec;
 				}

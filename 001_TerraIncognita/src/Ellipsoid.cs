@@ -136,7 +136,7 @@ namespace TerraIncognita
 		}
 		/// <summary>
 		/// Writes its result into position2. Takes distance in semi-major-axis units and bearing in
-		/// degrees. The radius uses sin of the signed start latitude, unlike GetDistance, and the
+		/// degrees. The radius uses sin of the start latitude's size, as GetDistance does, and the
 		/// longitude is not wrapped into ±180.
 		/// </summary>
 		public void GetDestinationPoint(double distance, double bearing)
@@ -146,7 +146,7 @@ namespace TerraIncognita
 			bearing = (bearing / 180 * System.Math.PI);
 
 			double lat2, lon2;
-			double r = earthSemiMajorAxis * (1 - earthInverseFlattening * System.Math.Sin(lat1));
+			double r = earthSemiMajorAxis * (1 - earthInverseFlattening * System.Math.Sin(System.Math.Abs(lat1)));
 			double angular = distance / r;
 			lat2 = System.Math.Asin(System.Math.Sin(lat1)*System.Math.Cos(angular) + 
 				System.Math.Cos(lat1)*System.Math.Sin(angular)*System.Math.Cos(bearing) );

@@ -118,7 +118,8 @@ namespace TerraIncognita
         /// <returns></returns>
         public static int StatusText(string value)
         {
-            int id = m_id++;
+            // Taken in one step, so two threads asking at once get different ids.
+            int id = System.Threading.Interlocked.Increment(ref m_id) - 1;
             StatusText(id, value);
             return id;
         }
@@ -673,11 +674,12 @@ namespace TerraIncognita
         }
 
         /// <summary>
-        /// Informs tasks to cancel and stop all map sources.
+        /// Informs tasks to cancel and stop all map sources, once the window closes: Closing comes
+        /// before FormClosing, whose question may still keep the window open.
         /// </summary>
-        protected override void OnClosing(CancelEventArgs e)
+        protected override void OnFormClosed(FormClosedEventArgs e)
         {
-            base.OnClosing(e);
+            base.OnFormClosed(e);
 
             // Background save jobs are told to stop before the map sources they read from are
             // closed.
@@ -1430,11 +1432,13 @@ namespace TerraIncognita
                                             ((int[])settings[id])[0] = int.Parse(xmlSettings.InnerText);
                                             break;
                                         case "Single": //Number separator hack
-                                        case "Double":
                                             // Parsed with the invariant culture so a '.' decimal
                                             // separator reads the same on every locale, matching
                                             // how SavePluginSettings writes it.
                                             settings[id] = float.Parse(xmlSettings.InnerText, System.Globalization.CultureInfo.InvariantCulture);
+                                            break;
+                                        case "Double":
+                                            settings[id] = double.Parse(xmlSettings.InnerText, System.Globalization.CultureInfo.InvariantCulture);
                                             break;
                                         case "Font":
                                             FontConverter converter = new FontConverter();
@@ -1526,7 +1530,7 @@ namespace TerraIncognita
                                 // Written with the invariant culture so that LoadPluginSettings,
                                 // which parses with the invariant culture, reads the same number
                                 // on any locale.
-                                node = doc.CreateTextNode(((float)val).ToString(System.Globalization.CultureInfo.InvariantCulture));
+                                node = doc.CreateTextNode(((IFormattable)val).ToString(null, System.Globalization.CultureInfo.InvariantCulture));
                                 break;
                             case "Font":
                                 if (def.ToString() == val.ToString())

@@ -553,6 +553,7 @@ namespace TerraIncognita
 					Array.Copy(Track.segments[segTo].points, ptTo + 1,
 						Track.segments[segFrom].points, ptFrom, Track.segments[segTo].points.Length - (ptTo + 1));
 				Array.Resize(ref Track.segments[segFrom].points, Track.segments[segTo].points.Length - (ptTo - ptFrom + 1));
+				Track.segments[segFrom].SetPoints(Track.segments[segFrom].points);
 				return;
 			}
 

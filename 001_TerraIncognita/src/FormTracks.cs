@@ -311,6 +311,8 @@ namespace TerraIncognita
 			e.DrawBackground();
 			if (e.Index == -1)
 			{
+				tFormat.Dispose();
+				sFormat.Dispose();
 				return;
 			}
 			Track track = (Track)m_listbox.Items[e.Index];
@@ -321,6 +323,8 @@ namespace TerraIncognita
 		    	Bitmap icon = Properties.Resources.track;
 			    Rectangle r = new Rectangle(e.Bounds.X + offset, e.Bounds.Y, e.Bounds.Height, e.Bounds.Height);
 			    e.Graphics.DrawImage(icon, r);
+			    // Each read of the resource makes a new bitmap.
+			    icon.Dispose();
     			offset += colWidth[0];
                 r = new Rectangle(e.Bounds.X + offset + 1, e.Bounds.Y, colWidth[1] - 1, e.Bounds.Height - 1);
                 using (SolidBrush trackColor = new SolidBrush(track.color))
@@ -350,6 +354,8 @@ namespace TerraIncognita
 				    e.Graphics.FillRectangle(disabledBrush, e.Bounds);
 			    }
             }
+			tFormat.Dispose();
+			sFormat.Dispose();
 			e.DrawFocusRectangle();
 		}
 

@@ -247,7 +247,11 @@ if (colWidth == null)
 
 e.DrawBackground();
 if (e.Index == -1)
+	{
+	tFormat.Dispose();
+	textFormat.Dispose();
 	return;
+	}
 
 Waypoint wpt1 = (Waypoint)m_listbox.Items[e.Index];
 using (SolidBrush br = new SolidBrush(e.ForeColor))
@@ -310,6 +314,8 @@ using (SolidBrush brightness = new SolidBrush(Color.FromArgb(192, e.BackColor)))
 	if (!wpt1.visible)
 		e.Graphics.FillRectangle(brightness, e.Bounds);
 	}
+	tFormat.Dispose();
+	textFormat.Dispose();
 	e.DrawFocusRectangle();
 }
 
@@ -546,7 +552,8 @@ if (m_listbox.SelectedItems.Count == 0)
 Waypoint[] wpts = new Waypoint[m_listbox.SelectedItems.Count];
 m_listbox.SelectedItems.CopyTo(wpts, 0);
 
-FormSaveMapWaypoint frm = new FormSaveMapWaypoint();
+using (FormSaveMapWaypoint frm = new FormSaveMapWaypoint())
+{
 if (frm.ShowDialog(this) != DialogResult.OK)
 	return;
 if (frm.SelectedPlugin == null)
@@ -554,7 +561,8 @@ if (frm.SelectedPlugin == null)
 
 using (SaveFileDialog sfd = new SaveFileDialog())
 	{
-	sfd.DefaultExt = "*." + frm.SelectedPlugin.FileExtension;
+	// The extension alone: the dialog adds it to a name typed without one.
+	sfd.DefaultExt = frm.SelectedPlugin.FileExtension;
 	sfd.AddExtension = true;
 	sfd.CheckPathExists = true;
 	sfd.Filter = "All files (*.*)|*.*|" + frm.SelectedPlugin.Name + " (*." + frm.SelectedPlugin.FileExtension + ")|*." + frm.SelectedPlugin.FileExtension;
@@ -566,13 +574,15 @@ using (SaveFileDialog sfd = new SaveFileDialog())
 	MainClass.Instance.SaveMaps(frm.SelectedPlugin, sfd.FileName, wpts, frm.Perimeter, frm.WithIcons);
 	}
 }
+}
 
 private void BtnColor_Click(object sender, EventArgs e)
 {
 if (m_listbox.SelectedItem == null)
 	return;
 
-FormWptColor frm = new FormWptColor();
+using (FormWptColor frm = new FormWptColor())
+{
 frm.Waypoint = (Waypoint)m_listbox.SelectedItem;
 if (frm.ShowDialog(this) == DialogResult.OK)
 	{
@@ -580,6 +590,7 @@ if (frm.ShowDialog(this) == DialogResult.OK)
 	if (InvalidateParent != null)
 	InvalidateParent(this, null);
 	}
+}
 }
 }
 }

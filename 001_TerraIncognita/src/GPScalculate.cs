@@ -266,7 +266,8 @@ namespace TerraIncognita
 			double lat2;
 			double lon2;
 
-			double	ew1	= m_MapDatum.earthSemiMajorAxis*(1-m_MapDatum.earthInverseFlattening*Math.Sin(lat1));
+			// The radius shrinks from the equator towards either pole, as in GetDistance.
+			double	ew1	= m_MapDatum.earthSemiMajorAxis*(1-m_MapDatum.earthInverseFlattening*Math.Sin(Math.Abs(lat1)));
 
 			// Angular distance in radians. The distance must be in the same unit as the semi-major
 			// axis, metres here.

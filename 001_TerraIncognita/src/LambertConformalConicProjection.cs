@@ -253,7 +253,8 @@ namespace TerraIncognita
 			double F = Math.Cos(sP1) * (TanN(sp1t, n)) / n;
 
 			double ro = Math.Sign(n) * Math.Sqrt(x * x + y * y);
-			double a = Math.Atan(x / y) - this.m_angle;
+			// The angle keeps its quadrant: x and y carry the sign of r, which is that of n.
+			double a = Math.Atan2(Math.Sign(n) * x, Math.Sign(n) * y) - this.m_angle;
 			latitude = 2.0 * Math.Atan(Math.Pow(F / ro, 1.0 / n)) - Math.PI / 2.0;
 			longitude = refL + a / n;
 		}

@@ -528,8 +528,10 @@ namespace TerraIncognita
             FormMainUI.MapSaveStarted(fullFilename);
 
             // Each job adds its sources here, and savemap_SaveMapFinished removes them, so the
-            // list empties only when every job has ended.
-            m_savingInProgress.AddRange(savemap.UsedMapSources);
+            // list empties only when every job has ended. Jobs end on pool threads, so the list
+            // is changed under its lock.
+            lock (m_savingInProgress)
+                m_savingInProgress.AddRange(savemap.UsedMapSources);
 
             // The save runs on a thread-pool thread. Its finished and paint callbacks may
             // therefore arrive off the UI thread.
@@ -589,7 +591,8 @@ namespace TerraIncognita
                 }
                 FormMainUI.MapSaveStarted(fullFilename);
 
-                m_savingInProgress.AddRange(savemap.UsedMapSources);
+                lock (m_savingInProgress)
+                    m_savingInProgress.AddRange(savemap.UsedMapSources);
 
                 System.Threading.ThreadPool.QueueUserWorkItem(new System.Threading.WaitCallback(savemap.BackgroundJob));
             }
@@ -600,16 +603,21 @@ namespace TerraIncognita
         {
             sender.UserPaint -= new SaveMapBackground.delegateUserPaint(m_WptTrack.OnPaint);
 
-            for (int i = 0; i < sender.UsedMapSources.Length; i++) {
-                m_savingInProgress.Remove(sender.UsedMapSources[i]);
-            }
+            bool allFinished;
+            // Jobs that end at the same time, each on its pool thread, take turns.
+            lock (m_savingInProgress) {
+                for (int i = 0; i < sender.UsedMapSources.Length; i++) {
+                    m_savingInProgress.Remove(sender.UsedMapSources[i]);
+                }
 
-            // The abort flag is cleared only once no saves remain, so an abort still reaches the
-            // jobs that are running.
-            if (m_savingInProgress.Count == 0) {
-                SaveMapBackground.AbortAllJobs = false;
+                // The abort flag is cleared only once no saves remain, so an abort still reaches
+                // the jobs that are running.
+                allFinished = m_savingInProgress.Count == 0;
+                if (allFinished) {
+                    SaveMapBackground.AbortAllJobs = false;
+                }
             }
-            FormMainUI.MapSaveFinished(sender.Filename, m_savingInProgress.Count == 0);
+            FormMainUI.MapSaveFinished(sender.Filename, allFinished);
         }
 
         //------------------------------------------------------------------------------------------

@@ -271,8 +271,10 @@ namespace TerraIncognita
             if (i>=0)
                 return ReferenceEllipsoids[i];
 
-            // Unknown names fall back to WGS 84. If "WGS 84" itself is absent from the table this
-            // recurses until the stack overflows.
+            // Unknown names fall back to WGS 84, whose built-in values serve when a table read
+            // from file lacks it.
+            if (ellipsoidName.Trim() == "WGS 84")
+                return new stMapDatum("WGS 84", 6378137.0, 298.257223563);
             return GetEllipsoid("WGS 84");
         }
 

@@ -152,7 +152,8 @@ namespace TerraIncognita
             }
             catch
             {
-                m_tileDownloading.Remove(tileIndex);
+                lock (m_tileCache)
+                    m_tileDownloading.Remove(tileIndex);
             }
             finally
             {

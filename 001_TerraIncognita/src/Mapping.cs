@@ -53,9 +53,12 @@ namespace TerraIncognita
                             int D = (int)number;
                             double M = (number - D) * 60;
                             int m = (int)M;
-                            // 12.5125 gives 12, M 30.75, m 30, S 45.0, so "12°30'45.0\"". Rounding
-                            // S can show 60.0.
+                            // 12.5125 gives 12, M 30.75, m 30, S 45.0, so "12°30'45.0\"". Seconds
+                            // that round up to 60.0 are carried into the minutes, and those into
+                            // the degrees.
                             double S = (M - m) * 60;
+                            if (Math.Round(S, 1) >= 60) { S = 0; m++; }
+                            if (m == 60) { m = 0; D++; }
 
                             return string.Format("{0}{1}{2:00}'{3:00.0}\"",D,
                                 char.ConvertFromUtf32(176),m,S);

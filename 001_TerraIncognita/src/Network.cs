@@ -65,15 +65,6 @@ namespace TerraIncognita
 
             if (method != null)
                 myRequest.Method = method;
-            // The body is written before Timeout and the other headers are set, so the timeout and
-            // headers set below do not govern this write.
-            if (requestData != null)
-            {
-                Stream rs = myRequest.GetRequestStream();
-                StreamWriter rsw = new StreamWriter(rs);
-                rsw.Write(requestData);
-                rsw.Close();
-            }
             myRequest.Timeout = requestTimeout;
             myRequest.KeepAlive = true;
 			myRequest.UserAgent = userAgent;
@@ -86,6 +77,16 @@ namespace TerraIncognita
             // response or passed in by the caller are sent.
             if (cookies.Count > 0)
                 myRequest.CookieContainer.Add(cookies);
+
+            // The body is written once the timeout and the headers are set, which starts the
+            // request.
+            if (requestData != null)
+            {
+                Stream rs = myRequest.GetRequestStream();
+                StreamWriter rsw = new StreamWriter(rs);
+                rsw.Write(requestData);
+                rsw.Close();
+            }
 
             try
             {
@@ -121,11 +122,12 @@ namespace TerraIncognita
 							StreamReader rr = new StreamReader(rs);
 							rr.ReadToEnd();
 							r.Close();
+							r = null;
 						}
 					}
 					// For 404, 503 and 403 the error response stays in r so StatusCode can report
 					// the server code; the caller must close it, for example with
-					// WebResponseClose.
+					// WebResponseClose. Other codes leave no response, as a failed connection does.
 					return false;
 				}
                 else if (e.Status == WebExceptionStatus.Timeout)
@@ -178,15 +180,15 @@ namespace TerraIncognita
         }
 
         /// <summary>
-        /// With no current response this reports NotFound, so a missing response and a real 404
-        /// look the same to callers.
+        /// With no current response this reports 0, no code, so a missing response is not taken
+        /// for a real 404.
         /// </summary>
         public HttpStatusCode StatusCode
         {
             get
             {
                 if (r == null)
-                    return HttpStatusCode.NotFound;
+                    return 0;
                 return ((HttpWebResponse)r).StatusCode;
             }
         }
@@ -373,7 +375,8 @@ namespace TerraIncognita
                     else
                     {
                         statusCode = net.StatusCode;
-                        switch (net.StatusCode)
+                        net.WebResponseClose();
+                        switch (statusCode)
                         {
                             case HttpStatusCode.NotFound:
                                 // An empty array, not null, tells callers the resource does not
@@ -473,6 +476,8 @@ namespace TerraIncognita
                         serverCookies = net.cookies;
                         return null;
                     }
+                    // An error response is closed before the next try.
+                    net.WebResponseClose();
                 }
                 catch (Exception ex)
                 {

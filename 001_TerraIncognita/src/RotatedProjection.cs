@@ -176,8 +176,11 @@ namespace TerraIncognita
           else
           {
             // For nearly parallel displacements, intersects the line through the original pair
-            // with the line through the moved pair instead.
-            centers.Add(LinesIntersection(new System.Drawing.PointF[] { new System.Drawing.PointF((float)refPoints[index1].x, (float)refPoints[index1].y), new System.Drawing.PointF((float)refPoints[index2].x, (float)refPoints[index2].y) }, new System.Drawing.PointF[] { newRefPoints[index1], newRefPoints[index2] }));
+            // with the line through the moved pair instead. A pair only shifted gives parallel
+            // lines, which meet nowhere, and no centre.
+            System.Drawing.PointF center = LinesIntersection(new System.Drawing.PointF[] { new System.Drawing.PointF((float)refPoints[index1].x, (float)refPoints[index1].y), new System.Drawing.PointF((float)refPoints[index2].x, (float)refPoints[index2].y) }, new System.Drawing.PointF[] { newRefPoints[index1], newRefPoints[index2] });
+            if (!float.IsNaN(center.X) && !float.IsInfinity(center.X) && !float.IsNaN(center.Y) && !float.IsInfinity(center.Y))
+              centers.Add(center);
           }
         }
       }

@@ -180,8 +180,15 @@ namespace TerraIncognita
                 if (curLevel.m_ZoomLevel[i] == -1)
                 {
                     list.Remove(m_sourcePlugin[i]);
-                    Array.Copy(curLevel.m_ZoomLevel, i + 1, curLevel.m_ZoomLevel, i, curLevel.m_ZoomLevel.Length - i - 1);
-                    Array.Resize(ref curLevel.m_ZoomLevel, curLevel.m_ZoomLevel.Length - 1);
+                    // The levels set up before lose the layer too, so their zoom arrays stay in
+                    // step with the list.
+                    foreach (stLevelParams setUp in m_levels)
+                    {
+                        if (setUp == null || setUp.m_ZoomLevel == null)
+                            continue;
+                        Array.Copy(setUp.m_ZoomLevel, i + 1, setUp.m_ZoomLevel, i, setUp.m_ZoomLevel.Length - i - 1);
+                        Array.Resize(ref setUp.m_ZoomLevel, setUp.m_ZoomLevel.Length - 1);
+                    }
                 }
             }
             m_sourcePlugin = list.ToArray();
@@ -460,6 +467,10 @@ namespace TerraIncognita
         {
             if (m_rowTiles != null)
             {
+                // A tile that comes after the row's last layer was fetched belongs to no layer
+                // being fetched.
+                if (m_rowTilesCurrentPlugin >= m_currentLevel.m_ZoomLevel.Length)
+                    return;
                 if (level != m_currentLevel.m_ZoomLevel[m_rowTilesCurrentPlugin])
                     return;
 
@@ -509,8 +520,9 @@ namespace TerraIncognita
                 {
                     ((IMapSaveMultiLevelPlugin)m_savePlugin).SelectedZoomLevel =i;
                 }
+                // A plugin of one level gets the first level, which is then written and finished.
                 else if (i > 0)
-                    return;
+                    break;
                 Mapping.stPixelPosition pixel = new Mapping.stPixelPosition();
                 EarthPosition earth = new EarthPosition();
                 stReferencePoint[] refPoints = new stReferencePoint[2];
@@ -556,6 +568,8 @@ namespace TerraIncognita
                 {
                     ((IMapSaveMultiLevelPlugin)m_savePlugin).SelectedZoomLevel = i;
                 }
+                else if (i > 0)
+                    break;
 
                 // determine text inside the image
                 string text = null;
@@ -647,7 +661,7 @@ namespace TerraIncognita
                                     // that is already in the cache.
                                     if (indexTileBmp != null || !m_rowTiles[m_rowTilesCurrentPlugin].ContainsKey(ax))
                                     {
-                                        m_rowTiles[m_rowTilesCurrentPlugin].Add(ax, indexTileBmp);
+                                        m_rowTiles[m_rowTilesCurrentPlugin][ax] = indexTileBmp;
                                     }
                                 }
                                 if (AbortAllJobs)

@@ -748,6 +748,7 @@ namespace TerraIncognita
         {
             // if preview we need to store area somewhere, cause it is not the same as preview previously
             EarthPosition[] oldRectangle = null;
+            EarthPosition[] oldArea = m_selectionArea;
             if (m_selectionRectangle != null)
             {
                 oldRectangle = new EarthPosition[m_selectionRectangle.Length];
@@ -879,8 +880,13 @@ namespace TerraIncognita
                 UpdateSelectionOnMap();
             }
               
+            // The shown preview stays on the map; the selection is restored, so the history
+            // records it when the drag ends.
             if (preview) // restore selection
+            {
                 m_selectionRectangle = oldRectangle;
+                m_selectionArea = oldArea;
+            }
         }
 
         bool IsTileInSelected_Rectangle(Mapping.stPixelPosition[] testPoints)

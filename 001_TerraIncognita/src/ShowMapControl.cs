@@ -494,6 +494,7 @@ namespace TerraIncognita
                 e.Graphics.TranslateTransform(e.ClipRectangle.X, e.ClipRectangle.Y);
                 m_userPaint(e.Graphics, mapViewRectangle, false);
                 e.Graphics.Transform = mat;
+                mat.Dispose();
             }
 
             // вывод копирайтов для источников данных
@@ -553,9 +554,11 @@ namespace TerraIncognita
                 Point[] lines = new Point[] { new Point (5,controlRect.Bottom-7), new Point(5,controlRect.Bottom-1),
                     new Point(5+length,controlRect.Bottom-1), new Point(5+length,controlRect.Bottom-7) };
                 e.Graphics.DrawLines(Pens.Black, lines);
-                StringFormat sf = new StringFormat();
-                sf.Alignment = StringAlignment.Center;
-                e.Graphics.DrawString(MainClass.Instance.ToDistance((float)size), Font, Brushes.Black, controlRect, sf);
+                using (StringFormat sf = new StringFormat())
+                {
+                    sf.Alignment = StringAlignment.Center;
+                    e.Graphics.DrawString(MainClass.Instance.ToDistance((float)size), Font, Brushes.Black, controlRect, sf);
+                }
             }
         }
 

@@ -139,7 +139,7 @@ namespace TerraIncognita
 
       double phiTerm1 = xa2 / 2.0 * 1;
       double phiTerm2 = (5.0 + 3.0 * tan2Bf0b + 10.0 * n2 - 4.0 * n2 * n2 - 9.0 * slat2) * xa4 / 24.0;
-      double phiTerm3 = (61.0 + 90.0 * tan2Bf0b + 298.0 * n2 + 45.0 * tan2Bf0b * tan2Bf0b - 3.0 * n2 * n2 - 252.0 * slat2) * xa4 * xa2 / 270.0;
+      double phiTerm3 = (61.0 + 90.0 * tan2Bf0b + 298.0 * n2 + 45.0 * tan2Bf0b * tan2Bf0b - 3.0 * n2 * n2 - 252.0 * slat2) * xa4 * xa2 / 720.0;
       phi = Bf0b - tanTerm * (phiTerm1 - phiTerm2 + phiTerm3);
 
       double omgTerm1 = xa;

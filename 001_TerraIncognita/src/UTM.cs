@@ -22,25 +22,25 @@ namespace TerraIncognita
                 Letter = LongLetter[Math.Min((int)((latitude + 80) / 8), LongLetter.Length - 1)];
 
             // Norway exception: band V east of 3E belongs to zone 32, so zone 31V only spans
-            // 0..3E.
+            // 0..3E. The zones keep their own central meridians, 3E and 9E.
             if (Letter == 'V' && longitude >= 0 && longitude < 3)
             {
-                centralMeridian = 1.5;
+                centralMeridian = 3;
                 return "31V";
             }
             if (Letter == 'V' && longitude >= 3 && longitude < 12)
             {
-                centralMeridian = 7.5;
+                centralMeridian = 9;
                 return "32V";
             }
-            // Svalbard uses only odd zones 31..37 with widened widths; e.g. 25E gives (28/12)=2,
-            // 2*2+31=35X.
+            // Svalbard uses only odd zones 31..37 with widened widths, each on its own central
+            // meridian; e.g. 25E gives (28/12)=2, 2*2+31=35X.
             if (Letter == 'X' && longitude >= 0 && longitude < 42)
             {
-                if (longitude < 9) centralMeridian = 4.5;
+                if (longitude < 9) centralMeridian = 3;
                 else if (longitude < 21) centralMeridian = 15;
                 else if (longitude < 33) centralMeridian = 27;
-                else centralMeridian = 37.5;
+                else centralMeridian = 39;
                 int i = (int)((longitude + 3) / 12) * 2 + 31;
                 return i.ToString("00") + Letter;
             }
@@ -60,13 +60,13 @@ namespace TerraIncognita
             switch (zone)
             {
                 case "31V":
-                    centralMeridian = 1.5;
+                    centralMeridian = 3;
                     return true;
                 case "32V":
-                    centralMeridian = 7.5;
+                    centralMeridian = 9;
                     return true;
                 case "31X":
-                    centralMeridian = 4.5;
+                    centralMeridian = 3;
                     return true;
                 case "33X":
                     centralMeridian = 15;
@@ -75,7 +75,7 @@ namespace TerraIncognita
                     centralMeridian = 27;
                     return true;
                 case "37X":
-                    centralMeridian = 37.5;
+                    centralMeridian = 39;
                     return true;
                 default:
                     int i = int.Parse(zone.Substring(0, 2));

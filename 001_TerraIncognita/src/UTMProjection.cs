@@ -71,7 +71,7 @@ namespace TerraIncognita
 
 		/// <summary>
 		/// Walks the zones while |pixelX + offset| keeps shrinking and returns the zone just before
-		/// it first grows. The result is -1 if it shrinks through all 60 zones.
+		/// it first grows. If it shrinks through all 60 zones, the last one, 59, is nearest.
 		/// </summary>
 		private int Zone(int pixelX)
 		{
@@ -88,7 +88,7 @@ namespace TerraIncognita
 					return (zone - 1);
 				}
 			}
-			return -1;
+			return 59;
 		}
 
 		/// <summary>

@@ -819,8 +819,9 @@ namespace TerraIncognita
         {
             List<TrackSegment> trkPts = new List<TrackSegment>();
             // Searching starts at "polylines:", so "points:'" entries that appear earlier in the
-            // page are not read. If the marker is absent, IndexOf starts from -1, which throws.
+            // page are not read. A page without the marker holds no track.
             int x = htmlCode.IndexOf("polylines:");
+            if (x < 0) return null;
             while (true)
             {
                 x = htmlCode.IndexOf("points:'", x);
@@ -840,6 +841,9 @@ namespace TerraIncognita
                     if (htmlCode[k + x] == '\\') { x++; }
                     src[k] = (int)(htmlCode[k + x] - 63);
                 }
+                // Each backslash skipped shortened the span by one, which y - x now is; the slots
+                // past it were never filled.
+                Array.Resize(ref src, y - x);
 
                 List<int> srcSub = new List<int>();
                 List<float> ptCoordIntLL = new List<float>();

@@ -306,11 +306,12 @@ namespace TerraIncognita.Geometrics
 				if(touching != true) return NULLPOINT;
 				double bax3 = ax3 - ax1;
 				double bay3 = ay3 - ay1;
+				// The range of the first segment holds whichever way round it is given.
 				if(IsNull(bay3) && IsNull(dy1y2))
 				{
-					if(ax3 >= ax1 && ax3 <= ax2)
+					if(ax3 >= System.Math.Min(ax1, ax2) && ax3 <= System.Math.Max(ax1, ax2))
 						result = pA;
-					else if(ax4 >= ax1 && ax4 <= ax2)
+					else if(ax4 >= System.Math.Min(ax1, ax2) && ax4 <= System.Math.Max(ax1, ax2))
 						result = pB;
 				}
 				else if(IsNull(bay3) || IsNull(dy1y2))
@@ -318,9 +319,9 @@ namespace TerraIncognita.Geometrics
 				else
 					if((bax3/bay3 == dx1x2/dy1y2))
 					{
-						if(ay3 >= ay1 && ay3 <= ay2)
+						if(ay3 >= System.Math.Min(ay1, ay2) && ay3 <= System.Math.Max(ay1, ay2))
 							result = pA;
-						else if(ay4 >= ay1 && ay4 <= ay2)
+						else if(ay4 >= System.Math.Min(ay1, ay2) && ay4 <= System.Math.Max(ay1, ay2))
 							result = pB;
 					}
 					else

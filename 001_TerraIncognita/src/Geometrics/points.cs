@@ -303,17 +303,18 @@ namespace TerraIncognita.Geometrics
 					m_closed = this.m_closed};
 		}
 		/// <summary>
-		/// A wrapped index of 0 appends at the end instead of inserting at the front, so inserting
-		/// into a ring before its first point places the new points after the last one.
+		/// In a ring a wrapped index of 0 appends at the end instead of inserting at the front, so
+		/// inserting before its first point places the new points after the last one; an open
+		/// list gets them at its front. An empty list takes the new points as they are.
 		/// </summary>
 		public void InsertAt(int index, Points newPts)
 		{
 			index = circularIndex(index);
-			if(index == 0)
+			if(index == 0 && m_closed)
 			{
 				index = Length;
 			}
-			if(m_PointArray != null && m_PointArray.Length > 0)
+			if(newPts.Length > 0)
 			{
 				Array.Resize(ref m_PointArray, m_PointArray.Length + newPts.Length);
 				// The tail is shifted after resizing, so the source range is the old tail, which

@@ -30,76 +30,87 @@ namespace TerraIncognita.WptTrkImportExport
             string pilotName = null;
             StreamReader rder = new StreamReader(filename);
 
-            while (!rder.EndOfStream)
+            // The reader is closed whatever happens in the loop.
+            try
             {
-                string line = rder.ReadLine();
-                if (string.IsNullOrEmpty(line)) continue;
-                // Lines with this prefix are parsed as if the prefix were absent.
-                if (line.StartsWith("LCU::")) line = line.Substring(5);
-                if (line.StartsWith("HFDTE"))
+                while (!rder.EndOfStream)
                 {
-                    // The date is taken as UTC; an unparsable date stops reading, but the points
-                    // already read are still used.
-                    if (!DateTime.TryParseExact(line.Substring(5), "ddMMyy", CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal | DateTimeStyles.AdjustToUniversal, out dtFlight))
+                    string line = rder.ReadLine();
+                    // Lines with this prefix are parsed as if the prefix were absent.
+                    if (line.StartsWith("LCU::")) line = line.Substring(5);
+                    if (string.IsNullOrEmpty(line)) continue;
+                    if (line.StartsWith("HFDTE"))
                     {
-                        break;
+                        // The date is taken as UTC; an unparsable date stops reading, but the points
+                        // already read are still used. The newer form has a label and the flight's
+                        // number: HFDTEDATE:010520,01.
+                        string date = line.Substring(5);
+                        if (date.StartsWith("DATE:")) date = date.Substring(5).Split(',')[0];
+                        if (!DateTime.TryParseExact(date, "ddMMyy", CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal | DateTimeStyles.AdjustToUniversal, out dtFlight))
+                        {
+                            break;
+                        }
+                    }
+                    if (line.StartsWith("HFPLTPILOT:")) 
+                        pilotName = line.Substring(11);
+                    // The HP pilot record is a fallback: it applies only when no HF pilot has been set
+                    // before it.
+                    if ((line.StartsWith("HPPLTPILOT:")) && (string.IsNullOrEmpty(pilotName)))
+                        pilotName = line.Substring(11);
+                    if (line.StartsWith("HFCIDCOMPETITIONID:")) 
+                        competitionId = line.Substring(19);
+                    if ((line.StartsWith("HPCIDCOMPETITIONID:")) && (string.IsNullOrEmpty(competitionId)))
+                        competitionId = line.Substring(19);
+
+
+                    // An empty line was skipped above, so line[0] cannot throw here.
+                    if (line[0] == 'B')
+                    {
+                        // Fixes shorter than 30 characters are dropped, so that the altitude field at
+                        // offset 25 and length 5 is there.
+                        if (line.Length < 30) continue;
+                        string timestampText = line.Substring(1, 6);
+                        string altitudeText = line.Substring(25, 5);
+
+                        TrackPoint tPt = new TrackPoint();
+                        DateTime dtPt;
+                        if (!DateTime.TryParseExact(timestampText, "HHmmss", CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal | DateTimeStyles.AdjustToUniversal, out dtPt)) continue;
+                        // Flight date plus UTC time of day, then shown as local time; for example
+                        // 12:30:00 on the flight date is converted from UTC to local.
+                        tPt.timestamp = (dtFlight + dtPt.TimeOfDay).ToLocalTime();
+                        EarthPosition epos = ParsePosition(line.Substring(7, 17));
+                        if (epos == null) continue;
+                        tPt.latitude = epos.latitude;
+                        tPt.longitude = epos.longitude;
+                        // Parsed with the current culture; a point whose altitude does not parse is
+                        // dropped.
+                        if (!double.TryParse(altitudeText, out tPt.elevation)) continue;
+
+                        track.Add(tPt);
+                    }
+
+                    if (line[0] == 'C')
+                    {
+                        // Records too short for a position and a name are dropped, as fixes are.
+                        if (line.Length < 18) continue;
+                        EarthPosition epos = ParsePosition(line.Substring(1));
+                        if (epos == null) continue;
+                        Waypoint pt = new Waypoint(epos);
+                        // The name is whatever follows the 17-character position after the record
+                        // letter.
+                        pt.name = line.Substring(18);
+                        pt.colorWaypoint = WptTrack.colorWaypoint;
+                        pt.colorWaypointBackground = WptTrack.colorWaypointBackground;
+                        pt.originalFrom = filename;
+                        pt.visible = true;
+                        waypoints.Add(pt);
                     }
                 }
-                if (line.StartsWith("HFPLTPILOT:")) 
-                    pilotName = line.Substring(11);
-                // The HP pilot record is a fallback: it applies only when no HF pilot has been set
-                // before it.
-                if ((line.StartsWith("HPPLTPILOT:")) && (string.IsNullOrEmpty(pilotName)))
-                    pilotName = line.Substring(11);
-                if (line.StartsWith("HFCIDCOMPETITIONID:")) 
-                    competitionId = line.Substring(19);
-                if ((line.StartsWith("HPCIDCOMPETITIONID:")) && (string.IsNullOrEmpty(competitionId)))
-                    competitionId = line.Substring(19);
-
-
-                // An empty line was skipped above, so line[0] cannot throw here.
-                if (line[0] == 'B')
-                {
-                    // Fixes shorter than 30 characters are dropped, so that the altitude field at
-                    // offset 25 and length 5 is there.
-                    if (line.Length < 30) continue;
-                    string timestampText = line.Substring(1, 6);
-                    string altitudeText = line.Substring(25, 5);
-
-                    TrackPoint tPt = new TrackPoint();
-                    DateTime dtPt;
-                    if (!DateTime.TryParseExact(timestampText, "HHmmss", CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal | DateTimeStyles.AdjustToUniversal, out dtPt)) continue;
-                    // Flight date plus UTC time of day, then shown as local time; for example
-                    // 12:30:00 on the flight date is converted from UTC to local.
-                    tPt.timestamp = (dtFlight + dtPt.TimeOfDay).ToLocalTime();
-                    EarthPosition epos = ParsePosition(line.Substring(7, 17));
-                    if (epos == null) continue;
-                    tPt.latitude = epos.latitude;
-                    tPt.longitude = epos.longitude;
-                    // Parsed with the current culture; a point whose altitude does not parse is
-                    // dropped.
-                    if (!double.TryParse(altitudeText, out tPt.elevation)) continue;
-
-                    track.Add(tPt);
-                }
-
-                if (line[0] == 'C')
-                {
-                    EarthPosition epos = ParsePosition(line.Substring(1));
-                    if (epos == null) continue;
-                    Waypoint pt = new Waypoint(epos);
-                    // The name is whatever follows the 17-character position after the record
-                    // letter.
-                    pt.name = line.Substring(18);
-                    pt.colorWaypoint = WptTrack.colorWaypoint;
-                    pt.colorWaypointBackground = WptTrack.colorWaypointBackground;
-                    pt.originalFrom = filename;
-                    pt.visible = true;
-                    waypoints.Add(pt);
-                }
             }
-
-            rder.Close();
+            finally
+            {
+                rder.Close();
+            }
 
             // Fewer than two fixes gives null, and any C-record waypoints are dropped with it.
             if (track.Count < 2) return null;

@@ -489,14 +489,15 @@ namespace TerraIncognita.WptTrkImportExport
         }
 
         /// <summary>
-        /// Accepts a year, year-month, date, or full UTC timestamp ending in Z; anything else gives
-        /// MinValue, meaning no time.
+        /// Accepts a year, year-month, date, or full UTC timestamp ending in Z, with or without a
+        /// fraction of a second; anything else gives MinValue, meaning no time.
         /// </summary>
         private DateTime GetPointTimestamp(string timestr)
         {
             DateTime dtm;
             if (DateTime.TryParseExact(timestr,
-            new string[] { "yyyy", "yyyy'-'MM", "yyyy'-'MM'-'dd", DateTimeFormatInfo.InvariantInfo.SortableDateTimePattern + "'Z'" },
+            new string[] { "yyyy", "yyyy'-'MM", "yyyy'-'MM'-'dd", DateTimeFormatInfo.InvariantInfo.SortableDateTimePattern + "'Z'",
+                DateTimeFormatInfo.InvariantInfo.SortableDateTimePattern + ".FFFFFFF'Z'" },
             DateTimeFormatInfo.InvariantInfo, DateTimeStyles.AssumeUniversal, out dtm))
                 return dtm;
             return DateTime.MinValue;

@@ -182,6 +182,8 @@ namespace TerraIncognita.WptTrkImportExport
 					
 					if (xmlCoordinates.ParentNode.Name == "Point")
 					{
+						// A point without a position that reads gives no waypoint.
+						if (j < 3) break;
 						wp.longitude = coordinates[0];
 						wp.latitude = coordinates[1];
 						wp.elevation = coordinates[2];
@@ -215,7 +217,11 @@ namespace TerraIncognita.WptTrkImportExport
 				if (xmlItem != null)
 				{
 					string styleUrl = xmlItem.InnerText.TrimStart('#');
-					xmlItem = (XmlElement) xmldoc.DocumentElement.SelectSingleNode("//" + nsPre + "StyleMap[@id='" + styleUrl + "']", nsmgr);
+					// The id is compared as it is, not put into the path, where a quote in it
+					// would break the expression.
+					xmlItem = null;
+					foreach (XmlElement styleMap in xmldoc.DocumentElement.SelectNodes("//" + nsPre + "StyleMap", nsmgr))
+						if (styleMap.GetAttribute("id") == styleUrl) { xmlItem = styleMap; break; }
 					if (xmlItem != null)
 					{
 						xmlItem = (XmlElement) xmlItem.SelectSingleNode(".//" + nsPre + "styleUrl", nsmgr);
@@ -301,7 +307,7 @@ namespace TerraIncognita.WptTrkImportExport
 						
 						MemoryStream mSt = new MemoryStream();
 						kvp.Value.icon.Save(mSt, System.Drawing.Imaging.ImageFormat.Png);
-						kmzFiles.Add(iname, mSt.GetBuffer());
+						kmzFiles.Add(iname, mSt.ToArray());
 					}
 					if (!kvp.Value.labelColor.IsEmpty)
 					{
@@ -466,13 +472,11 @@ namespace TerraIncognita.WptTrkImportExport
 				{
 					if (entry.IsFile)
 					{
-						byte[] buffer = new byte[entry.Size];
-						for (int b, n=0; true; n+=b)
-						{
-							b = zIn.Read(buffer, n, buffer.Length);
-							if (b == buffer.Length) break;	// Read it to end!
-							if (b == 0) break;
-						}
+						// Read to the entry's end, in as many reads as that takes: a zip written on the
+						// fly gives the size only after the data.
+						MemoryStream entryData = new MemoryStream();
+						zIn.CopyTo(entryData);
+						byte[] buffer = entryData.ToArray();
 						if (!entry.Name.ToLower().EndsWith(".kml"))
 						{
 							kmzFiles.Add(entry.Name, buffer);

@@ -106,6 +106,7 @@ namespace TerraIncognita.WptTrkImportExport
 				chSet.AppendWaypoints(waypoints);
 				return chSet;
 			}
+			streamReader.Close();
 			return null;
 		}
 		
