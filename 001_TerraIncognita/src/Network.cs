@@ -45,6 +45,9 @@ namespace TerraIncognita
 
         public bool WebRequest(string url, string method, string requestData)
         {            
+            // A response still held from a try before, an error response, is closed first.
+            if (r != null)
+                r.Close();
             r = null;
 
             HttpWebRequest myRequest = (HttpWebRequest)HttpWebRequest.Create(url);
@@ -375,7 +378,13 @@ namespace TerraIncognita
                     else
                     {
                         statusCode = net.StatusCode;
-                        net.WebResponseClose();
+                        // The error response is closed once its code is read; the cookies for a
+                        // next try stay those sent.
+                        if (net.r != null)
+                        {
+                            net.r.Close();
+                            net.r = null;
+                        }
                         switch (statusCode)
                         {
                             case HttpStatusCode.NotFound:
@@ -476,8 +485,6 @@ namespace TerraIncognita
                         serverCookies = net.cookies;
                         return null;
                     }
-                    // An error response is closed before the next try.
-                    net.WebResponseClose();
                 }
                 catch (Exception ex)
                 {
