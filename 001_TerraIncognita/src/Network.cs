@@ -105,7 +105,7 @@ namespace TerraIncognita
 						//retry if the error is 503 Service Unavailable or FORBIDDEN (throttling)
 						HttpStatusCode code = ((HttpWebResponse)e.Response).StatusCode;
 						// Returning true hands control back with no response; callers then see a
-						// null ContentType and StatusCode NotFound, and Download stops its retry
+						// null ContentType and StatusCode 0, no code, and Download stops its retry
 						// loop.
 						if(code==HttpStatusCode.ServiceUnavailable || code==HttpStatusCode.Forbidden)
 						{
