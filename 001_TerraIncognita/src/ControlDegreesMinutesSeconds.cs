@@ -244,8 +244,8 @@ namespace TerraIncognita {
 				}
 
 				// The fraction must move away from zero, so -12 with 30 gives -12.5, not -11.5, and
-				// -0 with 30 gives -0.5.
-				if (deg < 0 || this.TbDeg2.Text.Trim().StartsWith("-")) {
+				// -0 with 30 gives -0.5: the sign is the box's, which a whole -0 still shows.
+				if (this.TbDeg2.Text.Trim().StartsWith("-")) {
 					min = -min;
 				}
 
@@ -309,7 +309,7 @@ namespace TerraIncognita {
 					sec = 59.999;
 				}
 
-				if (deg < 0 || this.TbDeg3.Text.Trim().StartsWith("-")) {
+				if (this.TbDeg3.Text.Trim().StartsWith("-")) {
 					min = -min;
 					sec = -sec;
 				}

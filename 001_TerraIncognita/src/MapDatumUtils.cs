@@ -75,10 +75,15 @@ namespace TerraIncognita
 
 
         /// <summary>
+        /// The built-in WGS 84, which GetEllipsoid falls back to when a table lacks it.
+        /// </summary>
+        private static readonly stMapDatum s_wgs84 = new stMapDatum("WGS 84", 6378137.0, 298.257223563);
+
+        /// <summary>
         /// Built-in defaults, replaced by ellipsoid.csv when that file can be read.
         /// </summary>
         public static stMapDatum[] ReferenceEllipsoids = new stMapDatum[]{
-            new stMapDatum("WGS 84",		6378137.0,	298.257223563),
+            s_wgs84,
             new stMapDatum("Clarke 1866",	6378206.4,	294.9786982),
             new stMapDatum("Krassovsky 1940",6378245.0,	298.3),
             new stMapDatum("Bessel 1841",	6377397.155,299.1528128),
@@ -274,7 +279,7 @@ namespace TerraIncognita
             // Unknown names fall back to WGS 84, whose built-in values serve when a table read
             // from file lacks it.
             if (ellipsoidName.Trim() == "WGS 84")
-                return new stMapDatum("WGS 84", 6378137.0, 298.257223563);
+                return s_wgs84;
             return GetEllipsoid("WGS 84");
         }
 
