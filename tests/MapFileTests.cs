@@ -67,6 +67,12 @@ namespace TerraIncognita.Tests
 			Assert.True(ozi.IsMyFile(map));
 			Assert.False(ogf2.IsMyFile(map));
 			Assert.NotNull(ozi.Settings);
+			// Closed at once, before its blocks are built: the background loop leaves it, and
+			// leaves no status text behind, as it would if it broke off.
+			Assert.True(App.Run(() => ozi.StartWithFile(map)));
+			ozi.Finish();
+			Thread.Sleep(500);
+			Assert.DoesNotContain("Preparing", App.Field<System.Windows.Forms.ToolStripStatusLabel>("StsTextBar").Text);
 			Assert.True(App.Run(() => ozi.StartWithFile(map)));
 			Assert.Equal(new[] { 1000f, 500f, 250f }, ozi.LevelResolutions);
 			Mapping mapping = MappingOf(ozi);
@@ -74,6 +80,20 @@ namespace TerraIncognita.Tests
 			Assert.True(App.WaitFor(() => { try { ozi.GetTileBitmap(9, 9, 0, null); return true; } catch (NullReferenceException) { return false; } }));
 			Bitmap tile = WebSourcesTests.WaitForTile(ozi, 0, 0, 2);
 			Assert.Equal(Color.Lime.ToArgb(), tile.GetPixel(5, 5).ToArgb());
+
+			// A large map closed while its blocks are built, another opened at once: the first
+			// one's blocks, done last, are not the tiles of the second (its right half, yellow).
+			string large = MapFiles.OziMap(MapFiles.NewFolder(), "large.png", 8000, 6000);
+			// The test holds a pool thread of its own: the loops start at once, as in the program.
+			int workers, ports;
+			ThreadPool.GetMinThreads(out workers, out ports);
+			ThreadPool.SetMinThreads(workers + 2, ports);
+			Assert.True(App.Run(() => ozi.StartWithFile(large)));
+			Thread.Sleep(100);
+			ozi.Finish();
+			Assert.True(App.Run(() => ozi.StartWithFile(map)));
+			Assert.True(App.WaitFor(() => !App.Field<System.Windows.Forms.ToolStripStatusLabel>("StsTextBar").Text.Contains("Preparing")));
+			Assert.Equal(Color.Yellow.ToArgb(), WebSourcesTests.WaitForTile(ozi, 2, 0, 2).GetPixel(100, 5).ToArgb());
 			ozi.Finish();
 		}
 

@@ -81,16 +81,16 @@ namespace TerraIncognita.Tests
 		}
 
 		/// <summary>
-		/// A 600 x 400 image, left half green and right half yellow, with its OziExplorer .map:
-		/// Latitude/Longitude from 49N 16E (top left) to 48N 18E (bottom right).
+		/// A 600 x 400 image unless given, left half green and right half yellow, with its
+		/// OziExplorer .map: Latitude/Longitude from 49N 16E (top left) to 48N 18E (bottom right).
 		/// </summary>
-		internal static string OziMap(string dir, string imageName)
+		internal static string OziMap(string dir, string imageName, int width = 600, int height = 400)
 		{
-			using (Bitmap bmp = new Bitmap(600, 400))
+			using (Bitmap bmp = new Bitmap(width, height))
 			using (Graphics g = Graphics.FromImage(bmp))
 			{
-				g.FillRectangle(Brushes.Lime, 0, 0, 300, 400);
-				g.FillRectangle(Brushes.Yellow, 300, 0, 300, 400);
+				g.FillRectangle(Brushes.Lime, 0, 0, width / 2, height);
+				g.FillRectangle(Brushes.Yellow, width / 2, 0, width / 2, height);
 				bmp.Save(Path.Combine(dir, imageName), ImageFormat.Png);
 			}
 			string map = Path.Combine(dir, Path.GetFileNameWithoutExtension(imageName) + ".map");
@@ -104,11 +104,11 @@ namespace TerraIncognita.Tests
 				"Magnetic Variation,,,E\r\n" +
 				"Map Projection,Latitude/Longitude,PolyCal,No,AutoCalOnly,No,BSBUseWPX,No\r\n" +
 				"Point01,xy,    0,    0,in, deg,  49,  0.0000,N,  16,  0.0000,E, grid,   ,           ,           ,N\r\n" +
-				"Point02,xy,  600,  400,in, deg,  48,  0.0000,N,  18,  0.0000,E, grid,   ,           ,           ,N\r\n" +
+				"Point02,xy,  " + width + ",  " + height + ",in, deg,  48,  0.0000,N,  18,  0.0000,E, grid,   ,           ,           ,N\r\n" +
 				"Point03,xy,     ,     ,in, deg,    ,        ,N,    ,        ,E, grid,   ,           ,           ,N\r\n" +
 				"Projection Setup,,,,,,,,,,\r\n" +
 				"MM1B,250.0\r\n" +
-				"IWH,Map Image Width/Height,600,400\r\n");
+				"IWH,Map Image Width/Height," + width + "," + height + "\r\n");
 			return map;
 		}
 	}

@@ -28,6 +28,9 @@ namespace OziExplorerMaps
 		private int m_zoomLevel;
 		private List<stTileDownload> m_downloadStack = null;
 		private bool m_backgroundRunning = false;
+		// The loop of the map loaded last, handed to it as its state: a loop of a map closed
+		// before it is not that one.
+		private object m_backgroundLoop = null;
 
 		//*******************************************************************************
 		public string Name
@@ -167,7 +170,8 @@ namespace OziExplorerMaps
 				// The flag must be set before queueing, otherwise the background loop would exit
 				// immediately after building the blocks.
 				m_backgroundRunning = true;
-				System.Threading.ThreadPool.QueueUserWorkItem(new WaitCallback(BackgroundLoop));
+				m_backgroundLoop = new object();
+				System.Threading.ThreadPool.QueueUserWorkItem(new WaitCallback(BackgroundLoop), m_backgroundLoop);
 			}
 			catch
 			{
@@ -389,6 +393,17 @@ namespace OziExplorerMaps
 		//*******************************************************************************
 		private void BackgroundLoop(object state)
 		{
+			// The tile size is taken under the lock Finish takes, which sets it to 0 x 0: a map
+			// closed before the loop begins is left, one closed while its blocks are built keeps
+			// the size they are cut to, and neither they nor their multiplier reach the next map.
+			TerraIncognita.Size tileSize;
+			lock (this)
+			{
+				if (!m_backgroundRunning || state != m_backgroundLoop)
+					return;
+				tileSize = m_tileSize;
+			}
+
 			int stateText = FormMainUI.StatusText("Preparing and rescalling map " + m_MapName);
 			FormMainUI.WaitState = true;
 
@@ -398,16 +413,16 @@ namespace OziExplorerMaps
 				// reads from one block only. The square root keeps the block count near the square
 				// root of the image size in tiles, for example a 16384 px side with 256 px tiles
 				// gives sqrt(16384 / 4096) = 2, times 4 = 8 tiles per block side.
-				m_blockMultiplier = (int)Math.Sqrt(Math.Max(backImage.Width, backImage.Height) / (Math.Max(m_tileSize.Width, m_tileSize.Height) * MaxZoomDivider * MaxZoomDivider));
-				if (m_blockMultiplier < 1)
+				int blockMultiplier = (int)Math.Sqrt(Math.Max(backImage.Width, backImage.Height) / (Math.Max(tileSize.Width, tileSize.Height) * MaxZoomDivider * MaxZoomDivider));
+				if (blockMultiplier < 1)
 				{
-					m_blockMultiplier = 1;
+					blockMultiplier = 1;
 				}
 				// Multiplying by MaxZoomDivider makes the block side divisible by 4 tiles, so a
 				// /4x tile (4x4 source tiles) never straddles two blocks.
-				m_blockMultiplier *= MaxZoomDivider;
-				int xBlocks = (backImage.Width + (m_tileSize.Width * m_blockMultiplier) - 1) / (m_tileSize.Width * m_blockMultiplier);
-				int yBlocks = (backImage.Height + (m_tileSize.Height * m_blockMultiplier) - 1) / (m_tileSize.Height * m_blockMultiplier);
+				blockMultiplier *= MaxZoomDivider;
+				int xBlocks = (backImage.Width + (tileSize.Width * blockMultiplier) - 1) / (tileSize.Width * blockMultiplier);
+				int yBlocks = (backImage.Height + (tileSize.Height * blockMultiplier) - 1) / (tileSize.Height * blockMultiplier);
 				// The blocks are built aside and handed over whole, so Finish never meets a half
 				// built set.
 				Bitmap[,] bitmapBlocks = new Bitmap[yBlocks, xBlocks];
@@ -415,15 +430,15 @@ namespace OziExplorerMaps
 				{
 					for (int x = 0; x < xBlocks; x++)
 					{
-						Bitmap block = new Bitmap(m_tileSize.Width * m_blockMultiplier, m_tileSize.Height * m_blockMultiplier, System.Drawing.Imaging.PixelFormat.Format24bppRgb);
+						Bitmap block = new Bitmap(tileSize.Width * blockMultiplier, tileSize.Height * blockMultiplier, System.Drawing.Imaging.PixelFormat.Format24bppRgb);
 						Graphics gBlock = Graphics.FromImage(block);
-						System.Drawing.Rectangle srcCopyRect = new Rectangle(0, 0, m_tileSize.Width * m_blockMultiplier, m_tileSize.Height * m_blockMultiplier);
+						System.Drawing.Rectangle srcCopyRect = new Rectangle(0, 0, tileSize.Width * blockMultiplier, tileSize.Height * blockMultiplier);
 						try
 						{
 							gBlock.DrawImage(backImage,
 								srcCopyRect,
-								x * m_tileSize.Width * m_blockMultiplier, y * m_tileSize.Height * m_blockMultiplier,
-								m_tileSize.Width * m_blockMultiplier, m_tileSize.Height * m_blockMultiplier,
+								x * tileSize.Width * blockMultiplier, y * tileSize.Height * blockMultiplier,
+								tileSize.Width * blockMultiplier, tileSize.Height * blockMultiplier,
 								GraphicsUnit.Pixel);
 						}
 						catch (OutOfMemoryException)
@@ -441,9 +456,12 @@ namespace OziExplorerMaps
 				}
 				lock (this)
 				{
-					// A map closed meanwhile does not get them.
-					if (m_backgroundRunning)
+					// A map closed meanwhile, or the next one loaded, does not get them.
+					if (m_backgroundRunning && state == m_backgroundLoop)
+					{
 						m_bitmapBlocks = bitmapBlocks;
+						m_blockMultiplier = blockMultiplier;
+					}
 					else
 						foreach (Bitmap block in bitmapBlocks)
 							block.Dispose();
@@ -457,7 +475,7 @@ namespace OziExplorerMaps
 
 			// Requests are served oldest first. The list is set to null when it empties so the
 			// loop sleeps instead of spinning.
-			while (m_backgroundRunning)
+			while (m_backgroundRunning && state == m_backgroundLoop)
 			{
 				if (m_downloadStack == null)
 				{
