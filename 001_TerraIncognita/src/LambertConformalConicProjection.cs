@@ -253,8 +253,17 @@ namespace TerraIncognita
 			double F = Math.Cos(sP1) * (TanN(sp1t, n)) / n;
 
 			double ro = Math.Sign(n) * Math.Sqrt(x * x + y * y);
-			// The angle keeps its quadrant: x and y carry the sign of r, which is that of n.
+			// The angle keeps its quadrant: x and y carry the sign of r, which is that of n. Less
+			// the rotation, it is brought back within half a turn of the reference meridian.
 			double a = Math.Atan2(Math.Sign(n) * x, Math.Sign(n) * y) - this.m_angle;
+			if (a < -Math.PI)
+			{
+				a += 2.0 * Math.PI;
+			}
+			if (a > Math.PI)
+			{
+				a -= 2.0 * Math.PI;
+			}
 			latitude = 2.0 * Math.Atan(Math.Pow(F / ro, 1.0 / n)) - Math.PI / 2.0;
 			longitude = refL + a / n;
 		}

@@ -498,6 +498,8 @@ namespace TerraIncognita
                     }
                 }
             } while (count < 3);
+            // The error response of the last try, if any, is not left open.
+            net.WebResponseClose();
             return null;
         }
 
@@ -553,7 +555,8 @@ namespace TerraIncognita
                 }
             }
             // Reached when the request fails or after an exception the user chose to retry, since
-            // nothing is repeated here.
+            // nothing is repeated here. An error response, if any, is not left open.
+            net.WebResponseClose();
             return null;
         }
 

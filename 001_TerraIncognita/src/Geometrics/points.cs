@@ -305,7 +305,8 @@ namespace TerraIncognita.Geometrics
 		/// <summary>
 		/// In a ring a wrapped index of 0 appends at the end instead of inserting at the front, so
 		/// inserting before its first point places the new points after the last one; an open
-		/// list gets them at its front. An empty list takes the new points as they are.
+		/// list gets them at its front. An empty list, or one with no array yet, takes the new
+		/// points as they are.
 		/// </summary>
 		public void InsertAt(int index, Points newPts)
 		{
@@ -316,7 +317,7 @@ namespace TerraIncognita.Geometrics
 			}
 			if(newPts.Length > 0)
 			{
-				Array.Resize(ref m_PointArray, m_PointArray.Length + newPts.Length);
+				Array.Resize(ref m_PointArray, Length + newPts.Length);
 				// The tail is shifted after resizing, so the source range is the old tail, which
 				// is Length minus newPts.Length minus index long.
 				Array.Copy(m_PointArray, index, m_PointArray, index + newPts.Length, m_PointArray.Length - index - newPts.Length);
